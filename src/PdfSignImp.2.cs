@@ -1,0 +1,588 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Security.Cryptography;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Cms;
+
+namespace WeldaLia
+{
+    public partial class PdfSignImp:PdfSignInterface
+    {
+         public int setMutiSignStamperImg(string startPath,string imgFileName,
+                                          int width,string signId,
+                                          string imgSource,string coordinate)
+         {
+             int retValue = 0;
+             try
+             {
+                 String tempDir = System.Environment.GetEnvironmentVariable("TEMP");
+                 String filestampTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+                 string tempNewPdfFile = tempDir + "\\tempstampfile" + filestampTime + ".pdf";
+
+                 string[] coordinates = null;
+                 string[] tempCoordinate = null;
+                 int x = 0;
+                 int y = 0;
+                 int pageIndex = 0;
+                 TimevaleTextSharp.text.Rectangle rect = null;
+
+                 stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+                 sap = stp.SignatureAppearance;
+                 coordinates = (coordinate).Split(';');
+                 tempCoordinate = (coordinates[0]).Split(',');
+                 x = int.Parse(tempCoordinate[0]);
+                 y = int.Parse(tempCoordinate[1]);
+                 pageIndex = int.Parse(tempCoordinate[2]);
+                 
+                 rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                 sap.SetVisibleSignature(rect, pageIndex, sap.FieldName);
+                 sap.SignDate = System.DateTime.Now;
+                 Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
+                 Bitmap img = new Bitmap(image.Height, image.Height);
+                 Graphics g1 = System.Drawing.Graphics.FromImage(img);
+                 if (imgSource != "")
+                 {
+                     if (System.IO.File.Exists(imgSource))
+                     {
+                         using (Image result = System.Drawing.Image.FromFile(imgSource))
+                         {
+                         Bitmap img3 = new Bitmap(image.Width, image.Height);
+                         Graphics g3 = System.Drawing.Graphics.FromImage(img3);
+                         g3.DrawImage(result, new Rectangle(0, 0, image.Width / 2, image.Height / 2),
+                        new Rectangle(0, 0, result.Width, result.Height), GraphicsUnit.Pixel);
+                         g3.Dispose();
+                         img3.MakeTransparent(Color.White);
+                         ImageAttributes ia = new ImageAttributes();
+                         ColorMap cm = new ColorMap();
+                         cm.OldColor = Color.FromArgb(255, 0, 255, 0);
+                         cm.NewColor = Color.FromArgb(0, 0, 0, 0);
+                         ColorMap[] cmSet = new ColorMap[] { cm };
+                         ia.SetRemapTable(cmSet, ColorAdjustType.Bitmap);
+                         float[][] ptsArray =  
+                                                  {
+                                                      new float[] {1, 0, 0, 0, 0},
+                                                      new float[] {0, 1, 0, 0, 0},
+                                                      new float[] {0, 0, 1, 0, 0},
+                                                      new float[] {0, 0, 0, 1, 0},
+                                                      new float[] {0, 0, 0, 0, 1},
+                                                      };
+                         ColorMatrix clrMatrix = new ColorMatrix(ptsArray);
+                         ia.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
+                         g1.DrawImage((Image)img3, new Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0, image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, ia);
+                         g1.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), new Rectangle(0, 0, image.Width, image.Height),
+                         GraphicsUnit.Pixel);
+                         g1.Dispose();
+                         result.Dispose();
+                         image.Dispose();
+                         }
+                     }
+                }
+                else
+                {
+                    g1.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), new Rectangle(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
+                    g1.Dispose();
+                    image.Dispose();
+                }
+                     TimevaleTextSharp.text.Image img5;
+                     System.IO.MemoryStream memimg = new System.IO.MemoryStream();
+                     img.Save(memimg, ImageFormat.Png);
+                     memimg.GetBuffer();
+                     img5 = TimevaleTextSharp.text.Image.GetInstance(img, ImageFormat.Png);
+                 sap.SetCrypto(null, chain, null, null);
+                 sap.Reason = signId;
+                 sap.Acro6Layers = true;
+                 sap.Layer2Text = "";
+                 sap.Render = TimevaleTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                 sap.SignatureGraphic = img5;
+
+                 TimevaleTextSharp.text.pdf.PdfFormField field;
+                TimevaleTextSharp.text.pdf.PdfWriter writer = stp.Writer;
+                TimevaleTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                int totalpageCount = stp.Reader.NumberOfPages;
+                for (int i = 1; i < coordinates.Length; i++)
+                {
+                     tempCoordinate = (coordinates[i]).Split(',');
+                     x = int.Parse(tempCoordinate[0]);
+                     y = int.Parse(tempCoordinate[1]);
+                     pageIndex = int.Parse(tempCoordinate[2]);
+                        field = TimevaleTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
+                        field.Flags = TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
+                        field.FieldName = sap.FieldName + "_QF_" + i;
+                        field.Put(TimevaleTextSharp.text.pdf.PdfName.V, piv);
+                        field.Page = pageIndex;
+                        rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                            field.SetWidget(rect, null);
+                        field.SetAppearance(TimevaleTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetAppearance());
+                        stp.AddAnnotation(field, pageIndex);
+                }
+
+                TimevaleTextSharp.text.pdf.PdfSignature dic = new TimevaleTextSharp.text.pdf.PdfSignature(TimevaleTextSharp.text.pdf.PdfName.ADOBE_PPKMS, TimevaleTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
+                dic.Date = new TimevaleTextSharp.text.pdf.PdfDate(sap.SignDate);
+                dic.Name = TimevaleTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                if (sap.Reason != null)
+                    dic.Reason = sap.Reason;
+                if (sap.Location != null)
+                    dic.Location = sap.Location;
+                sap.CryptoDictionary = dic;
+                int contentEstimated = 8000;
+                Hashtable exc = new Hashtable();
+                exc[TimevaleTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                sap.PreClose(exc, false, 0);
+                HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
+                Stream s = sap.RangeStream;
+                int read = 0;
+                int bufferSize = 1024000;
+                byte[] buff = new byte[bufferSize];
+                int buffCount = 0;
+                while ((read = s.Read(buff, 0, bufferSize)) > 0)
+                {
+                    sha1.TransformBlock(buff, 0, read, buff, 0);
+                    buffCount++;
+                }
+                sha1.TransformFinalBlock(buff, 0, 0);
+                GC.Collect();
+
+                shaResult = sha1.Hash;
+            }
+            catch (System.Exception e)
+            {
+                 reader.Close();
+                 fsPdf.Close();
+                GC.Collect();
+                retValue = 1;
+            }
+             return retValue;
+        }
+
+        public int setMutiPageStamperImg(string startPath, string imgFileName,
+                                          int pageNo, int x, int y, int width, string signId, 
+                                          string imgSource,int mutiType,string mutiPages,
+                                          int isOverImage,int rotation, int sealType)
+        {
+            int retValue = 0;
+            try
+            {
+                String tempDir = System.Environment.GetEnvironmentVariable("TEMP");
+                String filestampTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+                string tempNewPdfFile = tempDir + "\\tempstampfile" + filestampTime + ".pdf";
+
+                int min = 0;
+                int max = 0;
+                string[] pagesarr = null;
+                bool tag = false;
+
+                stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+                sap = stp.SignatureAppearance;
+                TimevaleTextSharp.text.Rectangle rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                int totalPageCount = stp.Reader.NumberOfPages;
+
+                List<string> listPages = new List<string>();
+
+                if (mutiType == 1)//所有页
+                {
+                    for (int i = 1; i <= totalPageCount; i++)
+                    {
+                        if (!listPages.Contains(i.ToString()))
+                        {
+                            listPages.Add(i.ToString());
+                        }
+                    }
+                }
+                else if (mutiType == 2)//指定页码
+                {
+                    string[] minmax = mutiPages.Split('-');
+                    min = int.Parse(minmax[0]);
+                    max = int.Parse(minmax[1]);
+                    for (int i = min; i <= max; i++)
+                    {
+                        if (!listPages.Contains(i.ToString()))
+                        {
+                            listPages.Add(i.ToString());
+                        }
+                    }
+                }
+                else//指定页
+                {
+                    pagesarr = mutiPages.Split(',');
+                    for (int i = 0; i < pagesarr.Length; i++)
+                    {
+                        if (!listPages.Contains(pagesarr[i].ToString()))
+                        {
+                            listPages.Add(pagesarr[i].ToString());
+                        }
+                    }
+                }
+
+                pagesarr = listPages.ToArray();
+
+                min = int.Parse(pagesarr[0]);//主页码
+
+                sap.SetVisibleSignature(rect, min, sap.FieldName);
+                sap.SignDate = System.DateTime.Now;
+                Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
+                Bitmap img2 = opacityImg(image, imgSource);
+                System.IO.MemoryStream memimg = new System.IO.MemoryStream();
+
+                if (rotation == 90)
+                {
+                    img2.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                }
+                else if (rotation == 180)
+                {
+                    img2.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                }
+                else if (rotation == 270)
+                {
+                    img2.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                }
+
+                img2.Save(memimg, ImageFormat.Png);
+                memimg.GetBuffer();
+                TimevaleTextSharp.text.Image img5 = TimevaleTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
+
+                img2.Dispose();
+                sap.SetCrypto(null, chain, null, null);
+                sap.Reason = signId;
+                sap.Contact = sealType.ToString();
+                sap.Acro6Layers = true;
+                sap.Layer2Text = "";
+                sap.Render = TimevaleTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                sap.SignatureGraphic = img5;
+                sap.SignatureGraphic.SetAbsolutePosition(rect.Left, rect.Bottom);
+                sap.SignatureGraphic.ScaleToFit(rect.Width, rect.Height);
+
+                TimevaleTextSharp.text.pdf.PdfFormField field;
+                TimevaleTextSharp.text.pdf.PdfWriter writer = stp.Writer;
+                TimevaleTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                int tempPage;
+                for (int i = 1; i < pagesarr.Length; i++)
+                {
+                    tag = false;
+                    for (int j = 0; j < i; j++)
+                    {
+                        if (pagesarr[i].Equals(pagesarr[j]))
+                        {
+                            tag = true;
+                            break;
+                        }
+                    }
+                    if (!tag)
+                    {
+                        tempPage = int.Parse(pagesarr[i]);
+                        field = TimevaleTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
+                        field.Flags = TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
+                        field.FieldName = sap.FieldName + "_QF_" + tempPage;
+                        field.Put(TimevaleTextSharp.text.pdf.PdfName.V, piv);
+                        field.Page = tempPage;
+                        if (!sap.IsInvisible())
+                        {
+                            field.SetWidget(rect, null);
+                        }
+                        else
+                        {
+                            field.SetWidget(new TimevaleTextSharp.text.Rectangle(0, 0), null);
+                        }
+                        field.SetAppearance(TimevaleTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
+                        stp.AddAnnotation(field, tempPage);
+                    }
+                }
+
+                TimevaleTextSharp.text.pdf.PdfSignature dic = new TimevaleTextSharp.text.pdf.PdfSignature(TimevaleTextSharp.text.pdf.PdfName.ADOBE_PPKMS, TimevaleTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
+                dic.Date = new TimevaleTextSharp.text.pdf.PdfDate(sap.SignDate);
+                dic.Name = TimevaleTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                if (sap.Reason != null)
+                    dic.Reason = sap.Reason;
+                if (sap.Location != null)
+                    dic.Location = sap.Location;
+                if (sap.Contact != null)
+                    dic.Contact = sap.Contact;
+                sap.CryptoDictionary = dic;
+                int contentEstimated = 8000;
+                Hashtable exc = new Hashtable();
+                exc[TimevaleTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                sap.PreClose(exc, false, 0);
+                HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
+                Stream s = sap.RangeStream;
+                int read = 0;
+                int bufferSize = 1024000;
+                byte[] buff = new byte[bufferSize];
+                int buffCount = 0;
+                while ((read = s.Read(buff, 0, bufferSize)) > 0)
+                {
+                    sha1.TransformBlock(buff, 0, read, buff, 0);
+                    buffCount++;
+                }
+                sha1.TransformFinalBlock(buff, 0, 0);
+                GC.Collect();
+
+                shaResult = sha1.Hash;
+            }
+            catch (System.Exception e)
+            {
+                reader.Close();
+                fsPdf.Close();
+                GC.Collect();
+                retValue = 1;
+            }
+
+            return retValue;
+        }
+        public int setMutiPdfStamperText(string startPath, string imgFileName,
+                                         int pageNo, int x, int y, int width, string signId, string textContent,
+                                          int red, int green, int blue, int mutiType, string mutiPages,
+                                          int isOverImage,int rotation, int sealType)
+        {
+            int retValue = 0;
+            try
+            {
+                String tempDir = System.Environment.GetEnvironmentVariable("TEMP");
+                String filestampTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+                string tempNewPdfFile = tempDir + "\\tempstampfile" + filestampTime + ".pdf";
+
+                int min = 0;
+                int max = 0;
+                string[] pagesarr = null;
+                bool tag = false;
+
+                stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+                sap = stp.SignatureAppearance;
+                TimevaleTextSharp.text.Rectangle rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                int totalPageCount = stp.Reader.NumberOfPages;
+
+                List<string> listPages = new List<string>();
+
+                if (mutiType == 1)//所有页
+                {
+                    for (int i = 1; i <= totalPageCount; i++)
+                    {
+                        if (!listPages.Contains(i.ToString()))
+                        {
+                            listPages.Add(i.ToString());
+                        }
+                    }
+                }
+                else if (mutiType == 2)//指定页码
+                {
+                    string[] minmax = mutiPages.Split('-');
+                    min = int.Parse(minmax[0]);
+                    max = int.Parse(minmax[1]);
+                    for (int i = min; i <= max; i++)
+                    {
+                        if (!listPages.Contains(i.ToString()))
+                        {
+                            listPages.Add(i.ToString());
+                        }
+                    }
+                }
+                else//指定页
+                {
+                    pagesarr = mutiPages.Split(',');
+                    for (int i = 0; i < pagesarr.Length; i++)
+                    {
+                        if (!listPages.Contains(pagesarr[i].ToString()))
+                        {
+                            listPages.Add(pagesarr[i].ToString());
+                        }
+                    }
+                }
+
+                pagesarr = listPages.ToArray();
+
+                min = int.Parse(pagesarr[0]);//主页码
+
+                sap.SetVisibleSignature(rect, min, sap.FieldName);
+                sap.SignDate = System.DateTime.Now;
+                Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
+                Bitmap img2 = opacityImg(image, textContent,red,green,blue);
+                System.IO.MemoryStream memimg = new System.IO.MemoryStream();
+
+                if (rotation == 90)
+                {
+                    img2.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                }
+                else if (rotation == 180)
+                {
+                    img2.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                }
+                else if (rotation == 270)
+                {
+                    img2.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                }
+
+                img2.Save(memimg, ImageFormat.Png);
+                memimg.GetBuffer();
+                TimevaleTextSharp.text.Image img5 = TimevaleTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
+
+                img2.Dispose();
+                sap.SetCrypto(null, chain, null, null);
+                sap.Reason = signId;
+                
+                sap.Contact = sealType.ToString();
+                sap.Acro6Layers = true;
+                sap.Layer2Text = "";
+                sap.Render = TimevaleTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                sap.SignatureGraphic = img5;
+                sap.SignatureGraphic.SetAbsolutePosition(rect.Left, rect.Bottom);
+                sap.SignatureGraphic.ScaleToFit(rect.Width, rect.Height);
+
+                TimevaleTextSharp.text.pdf.PdfFormField field;
+                TimevaleTextSharp.text.pdf.PdfWriter writer = stp.Writer;
+                TimevaleTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                int tempPage;
+                for (int i = 1; i < pagesarr.Length; i++)
+                {
+                    tag = false;
+                    for (int j = 0; j < i; j++)
+                    {
+                        if (pagesarr[i].Equals(pagesarr[j]))
+                        {
+                            tag = true;
+                            break;
+                        }
+                    }
+                    if (!tag)
+                    {
+                        tempPage = int.Parse(pagesarr[i]);
+                        field = TimevaleTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
+                        field.Flags = TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
+                        field.FieldName = sap.FieldName + "_QF_" + tempPage;
+                        field.Put(TimevaleTextSharp.text.pdf.PdfName.V, piv);
+                        field.Page = tempPage;
+                        if (!sap.IsInvisible())
+                        {
+                            field.SetWidget(rect, null);
+                        }
+                        else
+                        {
+                            field.SetWidget(new TimevaleTextSharp.text.Rectangle(0, 0), null);
+                        }
+                        field.SetAppearance(TimevaleTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
+                        stp.AddAnnotation(field, tempPage);
+                    }
+                }
+
+                TimevaleTextSharp.text.pdf.PdfSignature dic = new TimevaleTextSharp.text.pdf.PdfSignature(TimevaleTextSharp.text.pdf.PdfName.ADOBE_PPKMS, TimevaleTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
+                dic.Date = new TimevaleTextSharp.text.pdf.PdfDate(sap.SignDate);
+                dic.Name = TimevaleTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                if (sap.Reason != null)
+                    dic.Reason = sap.Reason;
+                if (sap.Location != null)
+                    dic.Location = sap.Location;
+                if (sap.Contact != null)
+                    dic.Contact = sap.Contact;
+                sap.CryptoDictionary = dic;
+                int contentEstimated = 8000;
+                Hashtable exc = new Hashtable();
+                exc[TimevaleTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                sap.PreClose(exc, false, 0);
+                HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
+                Stream s = sap.RangeStream;
+                int read = 0;
+                int bufferSize = 10240000;
+                byte[] buff = new byte[bufferSize];
+                int buffCount = 0;
+                while ((read = s.Read(buff, 0, bufferSize)) > 0)
+                {
+                        sha1.TransformBlock(buff, 0, read, buff, 0);
+                    buffCount++;
+                }
+                sha1.TransformFinalBlock(buff, 0, 0);
+                shaResult = sha1.Hash;
+
+                //释放文字水印图片内存占用
+                GC.Collect();
+            }
+            catch (System.Exception e)
+            {
+                
+                System.IO.FileStream fs = new System.IO.FileStream("C://stampTgLog.txt",System.IO.FileMode.Append);
+                System.Text.UTF8Encoding utf8=new System.Text.UTF8Encoding();
+                byte[] bytes = utf8.GetBytes(e.Message);
+                fs.Write(bytes,0,bytes.Length);
+                fs.Flush();
+                fs.Close();
+
+                reader.Close();
+                fsPdf.Close();
+                GC.Collect();
+                retValue = 1;
+            }
+            return retValue;
+        }
+
+        public int setSelectQFPdfStamper(string startPath, string imgFileName,
+                                          int pageNo, int x, int y, int width, string signId,
+                                          int mutiType, string mutiPages,int sealType)
+        {
+            int retValue = 0;
+            string[] pagesarr = null;
+            List<string> listPages = new List<string>();
+            String tempDir = System.Environment.GetEnvironmentVariable("TEMP");
+            String filestampTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+            string tempNewPdfFile = tempDir + "\\tempstampfile" + filestampTime + ".pdf";
+
+            stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+            sap = stp.SignatureAppearance;
+
+            int totalPageCount = stp.Reader.NumberOfPages;
+            String [] arrtmp = null;
+            switch (mutiType)
+            {
+                case 1://所有页
+                    for (int i = 1; i <= totalPageCount; i++)
+                    {
+                        if (!listPages.Contains(i.ToString()))
+                        {
+                            listPages.Add(i.ToString());
+                        }
+                    }
+                    break;
+                case 2://指定页码
+                    {
+                        arrtmp = mutiPages.Split('-');
+                        int min = int.Parse(arrtmp[0]);
+                        int max = int.Parse(arrtmp[1]);
+                        for (int i = min; i <= max; i++)
+                        {
+                            if (!listPages.Contains(i.ToString()))
+                            {
+                                listPages.Add(i.ToString());
+                            }
+                        }
+                        break;
+                    }
+                case 3://指定页
+                    {
+                        arrtmp = mutiPages.Split(',');
+                        for (int i = 0; i < arrtmp.Length; i++)
+                        {
+                            if (!listPages.Contains(arrtmp[i].ToString()))
+                            {
+                                listPages.Add(arrtmp[i].ToString());
+                            }
+                        }
+                        break;
+                    }
+            }
+
+            pagesarr = listPages.ToArray();
+            
+            //多页签章
+            retValue = setQFPdfStamperForPages(startPath, imgFileName, pageNo, x, y, width,signId, pagesarr,sealType);
+            return retValue;
+        }
+ 
+    }
+}
