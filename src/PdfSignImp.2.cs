@@ -36,9 +36,9 @@ namespace WeldaLia
                  int x = 0;
                  int y = 0;
                  int pageIndex = 0;
-                 TimevaleTextSharp.text.Rectangle rect = null;
+                 PelvivelTextSharp.text.Rectangle rect = null;
 
-                 stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+                 stp = PelvivelTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
                  sap = stp.SignatureAppearance;
                  coordinates = (coordinate).Split(';');
                  tempCoordinate = (coordinates[0]).Split(',');
@@ -46,7 +46,7 @@ namespace WeldaLia
                  y = int.Parse(tempCoordinate[1]);
                  pageIndex = int.Parse(tempCoordinate[2]);
                  
-                 rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                 rect = new PelvivelTextSharp.text.Rectangle(x, y - width, x + width, y);
                  sap.SetVisibleSignature(rect, pageIndex, sap.FieldName);
                  sap.SignDate = System.DateTime.Now;
                  Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
@@ -95,21 +95,21 @@ namespace WeldaLia
                     g1.Dispose();
                     image.Dispose();
                 }
-                     TimevaleTextSharp.text.Image img5;
+                     PelvivelTextSharp.text.Image img5;
                      System.IO.MemoryStream memimg = new System.IO.MemoryStream();
                      img.Save(memimg, ImageFormat.Png);
                      memimg.GetBuffer();
-                     img5 = TimevaleTextSharp.text.Image.GetInstance(img, ImageFormat.Png);
+                     img5 = PelvivelTextSharp.text.Image.GetInstance(img, ImageFormat.Png);
                  sap.SetCrypto(null, chain, null, null);
                  sap.Reason = signId;
                  sap.Acro6Layers = true;
                  sap.Layer2Text = "";
-                 sap.Render = TimevaleTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                 sap.Render = PelvivelTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                  sap.SignatureGraphic = img5;
 
-                 TimevaleTextSharp.text.pdf.PdfFormField field;
-                TimevaleTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                TimevaleTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                 PelvivelTextSharp.text.pdf.PdfFormField field;
+                PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
                 int totalpageCount = stp.Reader.NumberOfPages;
                 for (int i = 1; i < coordinates.Length; i++)
                 {
@@ -117,20 +117,20 @@ namespace WeldaLia
                      x = int.Parse(tempCoordinate[0]);
                      y = int.Parse(tempCoordinate[1]);
                      pageIndex = int.Parse(tempCoordinate[2]);
-                        field = TimevaleTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
-                        field.Flags = TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
+                        field = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
+                        field.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         field.FieldName = sap.FieldName + "_QF_" + i;
-                        field.Put(TimevaleTextSharp.text.pdf.PdfName.V, piv);
+                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, piv);
                         field.Page = pageIndex;
-                        rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                        rect = new PelvivelTextSharp.text.Rectangle(x, y - width, x + width, y);
                             field.SetWidget(rect, null);
-                        field.SetAppearance(TimevaleTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetAppearance());
+                        field.SetAppearance(PelvivelTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetAppearance());
                         stp.AddAnnotation(field, pageIndex);
                 }
 
-                TimevaleTextSharp.text.pdf.PdfSignature dic = new TimevaleTextSharp.text.pdf.PdfSignature(TimevaleTextSharp.text.pdf.PdfName.ADOBE_PPKMS, TimevaleTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
-                dic.Date = new TimevaleTextSharp.text.pdf.PdfDate(sap.SignDate);
-                dic.Name = TimevaleTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                PelvivelTextSharp.text.pdf.PdfSignature dic = new PelvivelTextSharp.text.pdf.PdfSignature(PelvivelTextSharp.text.pdf.PdfName.ADOBE_PPKMS, PelvivelTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
+                dic.Date = new PelvivelTextSharp.text.pdf.PdfDate(sap.SignDate);
+                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -138,7 +138,7 @@ namespace WeldaLia
                 sap.CryptoDictionary = dic;
                 int contentEstimated = 8000;
                 Hashtable exc = new Hashtable();
-                exc[TimevaleTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                exc[PelvivelTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
                 sap.PreClose(exc, false, 0);
                 HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
                 Stream s = sap.RangeStream;
@@ -183,9 +183,9 @@ namespace WeldaLia
                 string[] pagesarr = null;
                 bool tag = false;
 
-                stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+                stp = PelvivelTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
                 sap = stp.SignatureAppearance;
-                TimevaleTextSharp.text.Rectangle rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                PelvivelTextSharp.text.Rectangle rect = new PelvivelTextSharp.text.Rectangle(x, y - width, x + width, y);
                 int totalPageCount = stp.Reader.NumberOfPages;
 
                 List<string> listPages = new List<string>();
@@ -250,7 +250,7 @@ namespace WeldaLia
 
                 img2.Save(memimg, ImageFormat.Png);
                 memimg.GetBuffer();
-                TimevaleTextSharp.text.Image img5 = TimevaleTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
+                PelvivelTextSharp.text.Image img5 = PelvivelTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
 
                 img2.Dispose();
                 sap.SetCrypto(null, chain, null, null);
@@ -258,14 +258,14 @@ namespace WeldaLia
                 sap.Contact = sealType.ToString();
                 sap.Acro6Layers = true;
                 sap.Layer2Text = "";
-                sap.Render = TimevaleTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                sap.Render = PelvivelTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                 sap.SignatureGraphic = img5;
                 sap.SignatureGraphic.SetAbsolutePosition(rect.Left, rect.Bottom);
                 sap.SignatureGraphic.ScaleToFit(rect.Width, rect.Height);
 
-                TimevaleTextSharp.text.pdf.PdfFormField field;
-                TimevaleTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                TimevaleTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                PelvivelTextSharp.text.pdf.PdfFormField field;
+                PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
                 int tempPage;
                 for (int i = 1; i < pagesarr.Length; i++)
                 {
@@ -281,10 +281,10 @@ namespace WeldaLia
                     if (!tag)
                     {
                         tempPage = int.Parse(pagesarr[i]);
-                        field = TimevaleTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
-                        field.Flags = TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
+                        field = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
+                        field.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         field.FieldName = sap.FieldName + "_QF_" + tempPage;
-                        field.Put(TimevaleTextSharp.text.pdf.PdfName.V, piv);
+                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, piv);
                         field.Page = tempPage;
                         if (!sap.IsInvisible())
                         {
@@ -292,16 +292,16 @@ namespace WeldaLia
                         }
                         else
                         {
-                            field.SetWidget(new TimevaleTextSharp.text.Rectangle(0, 0), null);
+                            field.SetWidget(new PelvivelTextSharp.text.Rectangle(0, 0), null);
                         }
-                        field.SetAppearance(TimevaleTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
+                        field.SetAppearance(PelvivelTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
                         stp.AddAnnotation(field, tempPage);
                     }
                 }
 
-                TimevaleTextSharp.text.pdf.PdfSignature dic = new TimevaleTextSharp.text.pdf.PdfSignature(TimevaleTextSharp.text.pdf.PdfName.ADOBE_PPKMS, TimevaleTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
-                dic.Date = new TimevaleTextSharp.text.pdf.PdfDate(sap.SignDate);
-                dic.Name = TimevaleTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                PelvivelTextSharp.text.pdf.PdfSignature dic = new PelvivelTextSharp.text.pdf.PdfSignature(PelvivelTextSharp.text.pdf.PdfName.ADOBE_PPKMS, PelvivelTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
+                dic.Date = new PelvivelTextSharp.text.pdf.PdfDate(sap.SignDate);
+                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -311,7 +311,7 @@ namespace WeldaLia
                 sap.CryptoDictionary = dic;
                 int contentEstimated = 8000;
                 Hashtable exc = new Hashtable();
-                exc[TimevaleTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                exc[PelvivelTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
                 sap.PreClose(exc, false, 0);
                 HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
                 Stream s = sap.RangeStream;
@@ -356,9 +356,9 @@ namespace WeldaLia
                 string[] pagesarr = null;
                 bool tag = false;
 
-                stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+                stp = PelvivelTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
                 sap = stp.SignatureAppearance;
-                TimevaleTextSharp.text.Rectangle rect = new TimevaleTextSharp.text.Rectangle(x, y - width, x + width, y);
+                PelvivelTextSharp.text.Rectangle rect = new PelvivelTextSharp.text.Rectangle(x, y - width, x + width, y);
                 int totalPageCount = stp.Reader.NumberOfPages;
 
                 List<string> listPages = new List<string>();
@@ -423,7 +423,7 @@ namespace WeldaLia
 
                 img2.Save(memimg, ImageFormat.Png);
                 memimg.GetBuffer();
-                TimevaleTextSharp.text.Image img5 = TimevaleTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
+                PelvivelTextSharp.text.Image img5 = PelvivelTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
 
                 img2.Dispose();
                 sap.SetCrypto(null, chain, null, null);
@@ -432,14 +432,14 @@ namespace WeldaLia
                 sap.Contact = sealType.ToString();
                 sap.Acro6Layers = true;
                 sap.Layer2Text = "";
-                sap.Render = TimevaleTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                sap.Render = PelvivelTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                 sap.SignatureGraphic = img5;
                 sap.SignatureGraphic.SetAbsolutePosition(rect.Left, rect.Bottom);
                 sap.SignatureGraphic.ScaleToFit(rect.Width, rect.Height);
 
-                TimevaleTextSharp.text.pdf.PdfFormField field;
-                TimevaleTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                TimevaleTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                PelvivelTextSharp.text.pdf.PdfFormField field;
+                PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
                 int tempPage;
                 for (int i = 1; i < pagesarr.Length; i++)
                 {
@@ -455,10 +455,10 @@ namespace WeldaLia
                     if (!tag)
                     {
                         tempPage = int.Parse(pagesarr[i]);
-                        field = TimevaleTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
-                        field.Flags = TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | TimevaleTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
+                        field = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
+                        field.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         field.FieldName = sap.FieldName + "_QF_" + tempPage;
-                        field.Put(TimevaleTextSharp.text.pdf.PdfName.V, piv);
+                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, piv);
                         field.Page = tempPage;
                         if (!sap.IsInvisible())
                         {
@@ -466,16 +466,16 @@ namespace WeldaLia
                         }
                         else
                         {
-                            field.SetWidget(new TimevaleTextSharp.text.Rectangle(0, 0), null);
+                            field.SetWidget(new PelvivelTextSharp.text.Rectangle(0, 0), null);
                         }
-                        field.SetAppearance(TimevaleTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
+                        field.SetAppearance(PelvivelTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
                         stp.AddAnnotation(field, tempPage);
                     }
                 }
 
-                TimevaleTextSharp.text.pdf.PdfSignature dic = new TimevaleTextSharp.text.pdf.PdfSignature(TimevaleTextSharp.text.pdf.PdfName.ADOBE_PPKMS, TimevaleTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
-                dic.Date = new TimevaleTextSharp.text.pdf.PdfDate(sap.SignDate);
-                dic.Name = TimevaleTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                PelvivelTextSharp.text.pdf.PdfSignature dic = new PelvivelTextSharp.text.pdf.PdfSignature(PelvivelTextSharp.text.pdf.PdfName.ADOBE_PPKMS, PelvivelTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
+                dic.Date = new PelvivelTextSharp.text.pdf.PdfDate(sap.SignDate);
+                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -485,7 +485,7 @@ namespace WeldaLia
                 sap.CryptoDictionary = dic;
                 int contentEstimated = 8000;
                 Hashtable exc = new Hashtable();
-                exc[TimevaleTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
+                exc[PelvivelTextSharp.text.pdf.PdfName.CONTENTS] = contentEstimated * 2 + 2;
                 sap.PreClose(exc, false, 0);
                 HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
                 Stream s = sap.RangeStream;
@@ -533,7 +533,7 @@ namespace WeldaLia
             String filestampTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
             string tempNewPdfFile = tempDir + "\\tempstampfile" + filestampTime + ".pdf";
 
-            stp = TimevaleTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
+            stp = PelvivelTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fsPdf, '\0', tempNewPdfFile, true);
             sap = stp.SignatureAppearance;
 
             int totalPageCount = stp.Reader.NumberOfPages;

@@ -477,12 +477,18 @@ namespace WeldaLia
         /// <returns>返回操作结果，0表示没有错误，1表示异常操作， 2表示操作异常</returns>
         public int SignPdf(int isTimestampEnable, string timestampUrl)
         {
+            return SignPdf(isTimestampEnable, timestampUrl, null);
+        }
+
+        /// <param name="signData">PKCS#7 made outside over shaResult; null signs here with SignMsg</param>
+        int SignPdf(int isTimestampEnable, string timestampUrl, byte[] signData)
+        {
             int iResult = 0;
             try
             {
                 int contentEstimated = 8000;
                 //产生签名原始数据
-                byte[] macResult = SignMsg(shaResult, card, false);
+                byte[] macResult = signData ?? SignMsg(shaResult, card, false);
                 if (macResult == null)
                 {
                     return 1;

@@ -314,6 +314,15 @@ namespace WeldaLia
 
         public int VerifyPdf(string fileName, string password)
         {
+            return VerifyPDFBySealType(fileName, password, "0", "0");
+        }
+
+        /// <summary>
+        /// VerifyPdf's checks and codes, only for signatures whose ContactInfo is sealType (when it
+        /// is not empty or "0") on the pages of mutiPages ("0" for all, as in GetSignNumberByType).
+        /// </summary>
+        public int VerifyPDFBySealType(string fileName, string password, string sealType, string mutiPages)
+        {
             try
             {
                 X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
@@ -370,6 +379,8 @@ namespace WeldaLia
                                 break;
                             }
                         }
+                        if (!IsSealOfType(af, fieldName, sealType, mutiPages))
+                            continue;
                         PdfPKCS7 pk = af.VerifySignature(fieldName);
                         DateTime signDate = pk.SignDate;
                         var signCertificates = pk.Certificates;

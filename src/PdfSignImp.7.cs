@@ -5,7 +5,7 @@ using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Collections;
-using TimevaleTextSharp.text.pdf;
+using PelvivelTextSharp.text.pdf;
 using Org.BouncyCastle.X509;
 using ThoughtWorks.QRCode.Codec;
 using System.Drawing;

@@ -39,7 +39,10 @@ namespace WeldaLia
 
         bool firstSign = true;
 
-        string strSealInfo = "";
+        string strSealInfo = null;
+
+        ArrayList mergeSignInfos = new ArrayList();
+        string signResult = null;
         #endregion 
 
         public int setFileStream(String tempFileName)
