@@ -231,14 +231,16 @@ namespace PelvivelTextSharp.text.pdf
         internal readonly P.PdfStamper Inner;
         PdfSignatureAppearance appearance;
 
-        PdfStamper(P.PdfStamper inner, PdfReader reader) { Inner = inner; Reader = reader; }
+        readonly Stream output;
 
-        public PdfStamper(PdfReader reader, Stream os) : this(new P.PdfStamper(reader, os), reader) { }
+        PdfStamper(P.PdfStamper inner, PdfReader reader, Stream os) { Inner = inner; Reader = reader; output = os; }
+
+        public PdfStamper(PdfReader reader, Stream os) : this(new P.PdfStamper(reader, os), reader, os) { }
 
         /// <summary>The signature is prepared in memory: the library's temp-file mode is not used.</summary>
         public static PdfStamper CreateSignature(PdfReader reader, Stream os, char pdfVersion, string tempFile, bool append)
         {
-            return new PdfStamper(P.PdfStamper.CreateSignature(reader, os, pdfVersion, null, append), reader);
+            return new PdfStamper(P.PdfStamper.CreateSignature(reader, os, pdfVersion, null, append), reader, os);
         }
 
         public PdfReader Reader { get; private set; }
@@ -250,7 +252,7 @@ namespace PelvivelTextSharp.text.pdf
             get
             {
                 if (appearance == null && Inner.SignatureAppearance != null)
-                    appearance = new PdfSignatureAppearance(Inner.SignatureAppearance);
+                    appearance = new PdfSignatureAppearance(Inner.SignatureAppearance, output);
                 return appearance;
             }
         }
@@ -268,9 +270,10 @@ namespace PelvivelTextSharp.text.pdf
 
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         internal readonly P.PdfSignatureAppearance Inner;
+        readonly Stream output;
         Image signatureGraphic;
 
-        internal PdfSignatureAppearance(P.PdfSignatureAppearance inner) { Inner = inner; }
+        internal PdfSignatureAppearance(P.PdfSignatureAppearance inner, Stream os) { Inner = inner; output = os; }
 
         /// <summary>How many leading bytes of the document MergeRangeStream gives.</summary>
         public int mergeRangeInfo;
@@ -371,7 +374,18 @@ namespace PelvivelTextSharp.text.pdf
             }
         }
 
-        public void Close(P.PdfDictionary update) { Inner.Close(update); }
+        /// <summary>Writes the signed document and closes its output, so the document is written once.</summary>
+        public void Close(P.PdfDictionary update)
+        {
+            try
+            {
+                Inner.Close(update);
+            }
+            finally
+            {
+                output.Close();
+            }
+        }
     }
 
     public class PdfPKCS7

@@ -63,6 +63,15 @@ namespace WeldaLia.Tests
             }
         }
 
+        /// <summary>The output of one seal and SignPdf through PdfSignImp, as a page's script does it.</summary>
+        public PdfReader Signed(string dest, Func<PdfSignImp, int> stamper, string source = "one.pdf")
+        {
+            PdfSignImp imp = Ready(source, dest);
+            Assert.Equal(0, stamper(imp));
+            Assert.Equal(0, imp.SignPdf(0, ""));
+            return new PdfReader(Path(dest));
+        }
+
         public void MakePdf(string name, int pages)
         {
             Document doc = new Document(PageSize.A4);
