@@ -193,7 +193,7 @@ namespace PelvivelTextSharp.text.pdf
 
         /// <summary>
         /// The document as it stood before the revision of this signature: the bytes up to the
-        /// end of the revision that precedes it (its %%EOF and end of line). Null when there is none.
+        /// end of the revision that precedes it (its %%EOF and one end of line). Null when there is none.
         /// </summary>
         public Stream ExtractLastRevision(string name)
         {
@@ -204,7 +204,10 @@ namespace PelvivelTextSharp.text.pdf
             byte[] bytes;
             using (MemoryStream ms = new MemoryStream())
             {
-                covered.CopyTo(ms);
+                byte[] buffer = new byte[8192];
+                int n;
+                while ((n = covered.Read(buffer, 0, buffer.Length)) > 0)
+                    ms.Write(buffer, 0, n);
                 covered.Close();
                 bytes = ms.ToArray();
             }
@@ -218,7 +221,9 @@ namespace PelvivelTextSharp.text.pdf
                 if (k < eof.Length)
                     continue;
                 int end = i + eof.Length;
-                while (end < bytes.Length && (bytes[end] == '\r' || bytes[end] == '\n'))
+                if (end < bytes.Length && bytes[end] == '\r')
+                    end++;
+                if (end < bytes.Length && bytes[end] == '\n')
                     end++;
                 return new MemoryStream(bytes, 0, end, false);
             }

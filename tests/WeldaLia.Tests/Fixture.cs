@@ -72,6 +72,18 @@ namespace WeldaLia.Tests
             return new PdfReader(Path(dest));
         }
 
+        bool twiceSigned;
+
+        /// <summary>once.pdf: one.pdf sealed with type 5 on page 1; twice.pdf: once.pdf sealed again with type 7 on page 2.</summary>
+        public void MakeTwiceSigned()
+        {
+            if (twiceSigned)
+                return;
+            Signed("once.pdf", imp => imp.setPdfStamperWithText(StartPath, "seal.png", 1, 100, 400, 100, "ONE", "", 255, 0, 0, 0, 0, 5), "two.pdf").Close();
+            Signed("twice.pdf", imp => imp.setPdfStamperWithText(StartPath, "seal.png", 2, 300, 600, 100, "TWO", "", 255, 0, 0, 0, 0, 7), "once.pdf").Close();
+            twiceSigned = true;
+        }
+
         public void MakePdf(string name, int pages)
         {
             Document doc = new Document(PageSize.A4);
