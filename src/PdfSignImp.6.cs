@@ -187,17 +187,17 @@ namespace WeldaLia
             {
                 byte[] bytesPassword = System.Text.Encoding.Default.GetBytes(password);
                 reader = new PdfReader(fileName, bytesPassword);
-                document = new PelvivelTextSharp.text.Document(reader.GetPageSizeWithRotation(1));
-                writer = PdfWriter.GetInstance(document, new FileStream(tempFileName, FileMode.Create));
-                document.Open();
                 int numberOfPages = reader.NumberOfPages;
                 // Pages are numbered from 1; a page of 0 or past the end returns -2 before any
-                // bookmark is changed, but the temporary file has already been created.
+                // bookmark is changed or the temporary file is created.
                 if (pageNo == 0 || pageNo > numberOfPages)
                 {
                     reader.Close();
                     return -2;
                 }
+                document = new PelvivelTextSharp.text.Document(reader.GetPageSizeWithRotation(1));
+                writer = PdfWriter.GetInstance(document, new FileStream(tempFileName, FileMode.Create));
+                document.Open();
                 PdfContentByte cb = writer.DirectContent;
                 PdfImportedPage page;
                 // Each page is copied as an imported template, so form fields and signatures of
@@ -251,15 +251,15 @@ namespace WeldaLia
             {
                 byte[] bytesPassword = System.Text.Encoding.Default.GetBytes(password);
                 reader = new PdfReader(fileName, bytesPassword);
-                document = new PelvivelTextSharp.text.Document(reader.GetPageSizeWithRotation(1));
-                writer = PdfWriter.GetInstance(document, new FileStream(tempFileName, FileMode.Create));
-                document.Open();
                 int numberOfPages = reader.NumberOfPages;
                 if (pageNo == 0 || pageNo > numberOfPages)
                 {
                     reader.Close();
                     return -2;
                 }
+                document = new PelvivelTextSharp.text.Document(reader.GetPageSizeWithRotation(1));
+                writer = PdfWriter.GetInstance(document, new FileStream(tempFileName, FileMode.Create));
+                document.Open();
                 PdfContentByte cb = writer.DirectContent;
                 PdfImportedPage page;
                 for (int i = 1; i <= numberOfPages; i++)

@@ -111,6 +111,7 @@ namespace PelvivelTextSharp.text.pdf
 
         public static PdfWriter GetInstance(Document document, Stream os)
         {
+            document.Output = os;
             return new PdfWriter(P.PdfWriter.GetInstance(document, os));
         }
 

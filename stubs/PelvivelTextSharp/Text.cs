@@ -16,6 +16,16 @@ namespace PelvivelTextSharp.text
     public class Document : iTextSharp.text.Document
     {
         public Document(Rectangle pageSize) : base(pageSize) { }
+
+        /// <summary>The stream a writer writes this document to; closing the document closes it.</summary>
+        internal Stream Output;
+
+        public override void Close()
+        {
+            base.Close();
+            if (Output != null)
+                Output.Close();
+        }
     }
 
     public class Image
