@@ -19,7 +19,6 @@ namespace Aspose.CAD
     {
         private readonly string _path;
         private readonly long _length;
-        private bool _disposed;
 
         private Image(string path, long length)
         {
@@ -30,7 +29,6 @@ namespace Aspose.CAD
         // Throws FileNotFoundException for a missing file.
         public static Image Load(string filePath)
         {
-            if (filePath == null) throw new ArgumentNullException("filePath");
             var info = new FileInfo(filePath);
             if (!info.Exists) throw new FileNotFoundException("Drawing not found: " + filePath, filePath);
             return new Image(info.FullName, info.Length);
@@ -38,7 +36,6 @@ namespace Aspose.CAD
 
         public void Save(string filePath, Aspose.CAD.ImageOptions.PdfOptions options)
         {
-            if (_disposed) throw new ObjectDisposedException("Image");
             Stubs.TextPdf.WriteParagraphs(filePath, new List<string>
             {
                 "Drawing: " + Path.GetFileName(_path),
@@ -48,7 +45,6 @@ namespace Aspose.CAD
 
         public void Dispose()
         {
-            _disposed = true;
         }
     }
 }

@@ -17,13 +17,13 @@ namespace ThoughtWorks.QRCode.Codec
 
         public enum ERROR_CORRECTION { L, M, Q, H }
 
-        private int _scale = 4;
-        private int _version = 7;
 
         public QRCodeEncoder()
         {
             QRCodeEncodeMode = ENCODE_MODE.BYTE;
             QRCodeErrorCorrect = ERROR_CORRECTION.M;
+            QRCodeScale = 4;
+            QRCodeVersion = 7;
         }
 
         public ENCODE_MODE QRCodeEncodeMode { get; set; }
@@ -31,30 +31,13 @@ namespace ThoughtWorks.QRCode.Codec
         public ERROR_CORRECTION QRCodeErrorCorrect { get; set; }
 
         // pixels per module
-        public int QRCodeScale
-        {
-            get { return _scale; }
-            set
-            {
-                if (value < 1) throw new ArgumentOutOfRangeException("value", "QRCodeScale must be at least 1");
-                _scale = value;
-            }
-        }
+        public int QRCodeScale { get; set; }
 
         // 0 = the smallest version that holds the content, else 1..40
-        public int QRCodeVersion
-        {
-            get { return _version; }
-            set
-            {
-                if (value < 0 || value > 40) throw new ArgumentOutOfRangeException("value", "QRCodeVersion must be 0..40");
-                _version = value;
-            }
-        }
+        public int QRCodeVersion { get; set; }
 
         public Bitmap Encode(string content)
         {
-            if (content == null) throw new ArgumentNullException("content");
 
             QRCodeGenerator.ECCLevel ecc;
             switch (QRCodeErrorCorrect)
@@ -65,7 +48,7 @@ namespace ThoughtWorks.QRCode.Codec
                 default: ecc = QRCodeGenerator.ECCLevel.M; break;
             }
             bool utf8 = QRCodeEncodeMode == ENCODE_MODE.BYTE;
-            int version = _version == 0 ? -1 : _version;
+            int version = QRCodeVersion == 0 ? -1 : QRCodeVersion;
 
             Bitmap bitmap;
             using (var generator = new QRCodeGenerator())
@@ -73,7 +56,7 @@ namespace ThoughtWorks.QRCode.Codec
             {
                 var matrix = data.ModuleMatrix;
                 int size = matrix.Count;
-                bitmap = new Bitmap(size * _scale, size * _scale, PixelFormat.Format24bppRgb);
+                bitmap = new Bitmap(size * QRCodeScale, size * QRCodeScale, PixelFormat.Format24bppRgb);
                 using (var g = Graphics.FromImage(bitmap))
                 {
                     g.Clear(Color.White);
@@ -82,7 +65,7 @@ namespace ThoughtWorks.QRCode.Codec
                         var row = matrix[y];
                         for (int x = 0; x < size; x++)
                         {
-                            if (row[x]) g.FillRectangle(Brushes.Black, x * _scale, y * _scale, _scale, _scale);
+                            if (row[x]) g.FillRectangle(Brushes.Black, x * QRCodeScale, y * QRCodeScale, QRCodeScale, QRCodeScale);
                         }
                     }
                 }

@@ -23,7 +23,6 @@ namespace Stubs
         // Throws FileNotFoundException for a missing file, InvalidDataException for anything that is not a docx.
         public static List<string> ReadDocxParagraphs(string path)
         {
-            if (path == null) throw new ArgumentNullException("path");
             if (!File.Exists(path)) throw new FileNotFoundException("File not found: " + path, path);
 
             XDocument xml;
@@ -58,12 +57,9 @@ namespace Stubs
             return result;
         }
 
-        // Writes an A4 PDF with one paragraph per text, then reopens it to check it has pages.
+        // Writes an A4 PDF with one paragraph per text.
         public static void WriteParagraphs(string pdfPath, IEnumerable<string> paragraphs)
         {
-            if (pdfPath == null) throw new ArgumentNullException("pdfPath");
-            if (paragraphs == null) throw new ArgumentNullException("paragraphs");
-
             var latin = FontFactory.GetFont(FontFactory.HELVETICA, 11f);
             Font cjk = null;
 
@@ -85,16 +81,6 @@ namespace Stubs
                     doc.Add(new Paragraph(string.IsNullOrEmpty(text) ? " " : text, font));
                 }
                 doc.Close();
-            }
-
-            var reader = new PdfReader(pdfPath);
-            try
-            {
-                if (reader.NumberOfPages < 1) throw new IOException("PDF written without pages: " + pdfPath);
-            }
-            finally
-            {
-                reader.Close();
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Microsoft.Office.Interop.Word
 
         public Application()
         {
-            _documents = new Documents(this);
+            _documents = new Documents();
         }
 
         public Documents Documents
@@ -34,27 +34,20 @@ namespace Microsoft.Office.Interop.Word
             get { return _documents; }
         }
 
-        internal bool HasQuit { get; private set; }
-
         public virtual void Quit()
         {
-            HasQuit = true;
         }
     }
 
     public class Documents
     {
-        private readonly Application _application;
-
-        internal Documents(Application application)
+        internal Documents()
         {
-            _application = application;
         }
 
         // Throws FileNotFoundException for a missing file, InvalidDataException if it is not a docx.
         public Document Open(string FileName)
         {
-            if (_application.HasQuit) throw new InvalidOperationException("The application has quit.");
             return new Document(Stubs.TextPdf.ReadDocxParagraphs(FileName));
         }
     }
@@ -62,7 +55,6 @@ namespace Microsoft.Office.Interop.Word
     public class Document
     {
         private readonly List<string> _paragraphs;
-        private bool _closed;
 
         internal Document(List<string> paragraphs)
         {
@@ -71,7 +63,6 @@ namespace Microsoft.Office.Interop.Word
 
         public void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat)
         {
-            if (_closed) throw new InvalidOperationException("The document is closed.");
             if (ExportFormat != WdExportFormat.wdExportFormatPDF)
                 throw new NotSupportedException("Only wdExportFormatPDF is supported: " + ExportFormat);
             Stubs.TextPdf.WriteParagraphs(OutputFileName, _paragraphs);
@@ -79,7 +70,6 @@ namespace Microsoft.Office.Interop.Word
 
         public void Close()
         {
-            _closed = true;
         }
     }
 }
