@@ -79,6 +79,8 @@ namespace WeldaLia.Tests
             Assert.Equal(0, imp.AddOutLine(f.Path("bm1.pdf"), "", "Intro", "Part2", 2, 800, f.Path("bm2.pdf")));
             Assert.Equal(0, imp.AddChildOutLine(f.Path("bm2.pdf"), "", "Intro", "Child", 3, 500, f.Path("bm3.pdf")));
             Assert.Equal(new[] { "Intro", "Child", "Part2" }, Titles(f.Path("bm3.pdf")));
+            Assert.Equal(0, imp.AddChildOutLine(f.Path("bm3.pdf"), "", "Intro", "First", 1, 500, f.Path("bm3b.pdf")));
+            Assert.Equal(new[] { "Intro", "First", "Child", "Part2" }, Titles(f.Path("bm3b.pdf")));
             Assert.Equal(0, imp.DeleteOutLine(f.Path("bm3.pdf"), "", "Part2", f.Path("bm4.pdf")));
             Assert.Equal(new[] { "Intro", "Child" }, Titles(f.Path("bm4.pdf")));
             Assert.Equal(-3, imp.AddOutLine(f.Path("bm3.pdf"), "", "Nope", "X", 1, 800, f.Path("bm5.pdf")));
