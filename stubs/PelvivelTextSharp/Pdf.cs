@@ -309,7 +309,7 @@ namespace PelvivelTextSharp.text.pdf
 
         public void SetVisibleSignature(iTextSharp.text.Rectangle pageRect, int page, string fieldName)
         {
-            Inner.SetVisibleSignature(pageRect, page, fieldName ?? Inner.FieldName);
+            Inner.SetVisibleSignature(pageRect, page, fieldName);
         }
 
         public void SetCrypto(Org.BouncyCastle.Crypto.ICipherParameters privKey, B1[] certChain, object[] crlList, P.PdfName filter)
