@@ -69,6 +69,7 @@ namespace WeldaLia.Tests
             Assert.Equal(0, imp.setReader(f.Path("locked.pdf"), "owner"));
 
             imp = f.Ready("one.pdf", "missing.pdf");
+            File.Delete("C:/pelvivelTgLog.txt");
             Assert.Equal(1, imp.setPdfStamperWithText(f.StartPath, "no-such.png", 1, 100, 400, 120, "S", "", 0, 0, 0, 0, 0, 5));
             Assert.True(File.Exists("C:/pelvivelTgLog.txt"));
         }
