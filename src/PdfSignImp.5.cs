@@ -480,15 +480,15 @@ namespace WeldaLia
             return SignPdf(isTimestampEnable, timestampUrl, null);
         }
 
-        /// <param name="signData">PKCS#7 made outside over shaResult; null signs here with SignMsg</param>
-        int SignPdf(int isTimestampEnable, string timestampUrl, byte[] signData)
+        /// <param name="signData">Base64 PKCS#7 made outside over shaResult; null signs here with SignMsg</param>
+        int SignPdf(int isTimestampEnable, string timestampUrl, string signData)
         {
             int iResult = 0;
             try
             {
                 int contentEstimated = 8000;
                 //产生签名原始数据
-                byte[] macResult = signData ?? SignMsg(shaResult, card, false);
+                byte[] macResult = signData == null ? SignMsg(shaResult, card, false) : Convert.FromBase64String(signData);
                 if (macResult == null)
                 {
                     return 1;

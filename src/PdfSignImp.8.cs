@@ -33,7 +33,7 @@ namespace WeldaLia
         /// <summary>SignPdf with the caller's Base64 PKCS#7 in place of SignMsg's result.</summary>
         public int AddSignData(int isTimestampEnable, string timestampUrl, string signData)
         {
-            return SignPdf(isTimestampEnable, timestampUrl, Convert.FromBase64String(signData));
+            return SignPdf(isTimestampEnable, timestampUrl, signData);
         }
 
         public string getMergeHashContent()
@@ -64,6 +64,8 @@ namespace WeldaLia
         /// <summary>True when the part after the last ';' is the Base64 SHA-1 of the UTF-8 part before it.</summary>
         private bool validSealInfo(string contactInfo)
         {
+            // contactInfo is the raw PDF text string, read here as text
+            contactInfo = new PdfString(Encoding.GetEncoding(28591).GetBytes(contactInfo)).ToUnicodeString();
             int split = contactInfo.LastIndexOf(';');
             if (split < 0)
             {
@@ -127,7 +129,15 @@ namespace WeldaLia
             {
                 stp = PdfStamper.CreateSignature(reader, fsPdf, '\0', tempstampfile, true);
                 sap = stp.SignatureAppearance;
-                sap.SetVisibleSignature(new Rectangle(x, y - width, x + width, y), pageNo, null);
+                string sigName = sap.FieldName + "_VIEW_";
+                ArrayList names = stp.AcroFields.GetSignatureNames();
+                int next = 1;
+                while (names.Contains(sigName))
+                {
+                    sigName = sigName + next;
+                    next++;
+                }
+                sap.SetVisibleSignature(new Rectangle(x, y - width, x + width, y), pageNo, sigName);
                 sap.Acro6Layers = true;
                 sap.Layer2Text = "";
                 sap.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
@@ -234,7 +244,7 @@ namespace WeldaLia
             StringBuilder sb = new StringBuilder("<SignaturePdf>");
             foreach (PRAcroForm.FieldInformation info in fields)
             {
-                if (!names.Contains(info.Name))
+                if (!names.Contains(info.Name) || info.Name.Contains("_QRCode") || info.Name.Contains("_VIEW_"))
                 {
                     continue;
                 }

@@ -2,8 +2,8 @@
 // src/ passes and receives Portable.BouncyCastle 1.9 types; the port uses BouncyCastle 2.x
 // (extern alias bc2). Certificates cross by their encoding, private keys by PKCS#8.
 // A few members that src/ calls are not in the port (PreClose with a merge range,
-// MergeRangeStream, GetReAppearance, IsLastSignature, ExtractLastRevision, FileLength's use):
-// they are written here from what their callers need.
+// MergeRangeStream, GetReAppearance, IsLastSignature, ExtractLastRevision, FileLength's use,
+// a seal's graphic drawn over its whole widget): they are written here from what their callers need.
 extern alias bc2;
 
 using System;
@@ -318,7 +318,23 @@ namespace PelvivelTextSharp.text.pdf
         }
 
         public bool IsInvisible() { return Inner.IsInvisible(); }
-        public P.PdfTemplate GetAppearance() { return Inner.GetAppearance(); }
+        public P.PdfTemplate GetAppearance() { DrawSeal(); return Inner.GetAppearance(); }
+
+        /// <summary>
+        /// A seal drawn as src/ draws every seal (the graphic, an empty description) is the graphic
+        /// alone, fitted to the whole widget from its lower-left corner. It goes into layer 2 before
+        /// the library builds the appearance, which then keeps that layer as it is.
+        /// </summary>
+        void DrawSeal()
+        {
+            P.PdfTemplate[] app = (P.PdfTemplate[])typeof(P.PdfSignatureAppearance).GetField("_app", Private).GetValue(Inner);
+            if (app[2] != null || signatureGraphic == null || Inner.Layer2Text != "" || Inner.IsInvisible()
+                || Inner.Render != P.PdfSignatureAppearance.SignatureRender.GraphicAndDescription)
+                return;
+            iTextSharp.text.Image g = signatureGraphic.Inner;
+            float scale = Math.Min(Inner.Rect.Width / g.Width, Inner.Rect.Height / g.Height);
+            Inner.GetLayer(2).AddImage(g, g.Width * scale, 0, 0, g.Height * scale, 0, 0);
+        }
 
         /// <summary>
         /// The appearance built anew from the current rectangle and SignatureGraphic; the layers
@@ -327,6 +343,7 @@ namespace PelvivelTextSharp.text.pdf
         public P.PdfTemplate GetReAppearance()
         {
             ResetLayers();
+            DrawSeal();
             P.PdfTemplate t = Inner.GetAppearance();
             ResetLayers();
             return t;
@@ -351,6 +368,7 @@ namespace PelvivelTextSharp.text.pdf
             System.util.NullValueDictionary<P.PdfName, int> sizes = new System.util.NullValueDictionary<P.PdfName, int>();
             foreach (DictionaryEntry e in exclusionSizes)
                 sizes[(P.PdfName)e.Key] = (int)e.Value;
+            DrawSeal();
             Inner.PreClose(sizes);
             if (!merge)
                 return;

@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Cms;
 using Xunit;
@@ -128,48 +132,81 @@ namespace WeldaLia.Tests
             Assert.Equal(0, new PdfSignImp().VerifyPdf(f.Path("posimg.pdf"), ""));
         }
 
+        /// <summary>Where a widget's seal graphic is drawn on its page: left, right and width.</summary>
+        static float[] Drawn(PdfReader reader, string field)
+        {
+            float[] at = reader.AcroFields.GetFieldPositions(field);
+            PdfDictionary ap = reader.AcroFields.GetFieldItem(field).GetMerged(0).GetAsDict(PdfName.Ap);
+            PdfStream frm = ap.GetAsStream(PdfName.N).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("FRM"));
+            PrStream n2 = (PrStream)frm.GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("n2"));
+            Match m = Regex.Match(Encoding.ASCII.GetString(PdfReader.GetStreamBytes(n2)), @"([\d.]+) 0 0 [\d.]+ ([\d.]+) [\d.]+ cm /img");
+            float left = at[1] + float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+            float width = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+            return new[] { left, left + width, width };
+        }
+
         [Fact]
         public void CrossPageSealSlicesTheImageAtTheRightEdge()
         {
-            PdfReader qf = f.Signed("qf.pdf", imp => imp.setQFPdfStamper(f.StartPath, "seal.png", 1, 0, 500, 120, "QF1"), "three.pdf");
-            PdfReader select = f.Signed("qfsel.pdf", imp => imp.setSelectQFPdfStamper(f.StartPath, "seal.png", 1, 0, 500, 120, "QF2", 3, "1,3", 1), "three.pdf");
-            Assert.Equal(new[] { 2, 3 }, CrossPages(qf));
-            foreach (string name in qf.AcroFields.Fields.Keys)
+            f.MakePdf("four.pdf", 4);
+            f.MakePdf("five.pdf", 5);
+            foreach (string source in new[] { "two.pdf", "four.pdf", "five.pdf" })
             {
-                float[] at = qf.AcroFields.GetFieldPositions(name);
-                Assert.True(at[3] > qf.GetPageSize((int)at[0]).Right - 60, name + " stands at the right edge");
+                PdfReader qf = f.Signed("qf" + source, imp => imp.setQFPdfStamper(f.StartPath, "seal.png", 1, 0, 500, 120, "QF1"), source);
+                Assert.Equal(Enumerable.Range(2, qf.NumberOfPages - 1), CrossPages(qf));
+                foreach (string name in qf.AcroFields.Fields.Keys)
+                {
+                    float[] slice = Drawn(qf, name);
+                    Assert.Equal(120f / qf.NumberOfPages, slice[2], 3);
+                    Assert.Equal(qf.GetPageSize((int)qf.AcroFields.GetFieldPositions(name)[0]).Right - 2, slice[1], 3);
+                }
+                Assert.Equal(0, new PdfSignImp().VerifyPdf(f.Path("qf" + source), ""));
             }
+            PdfReader select = f.Signed("qfsel.pdf", imp => imp.setSelectQFPdfStamper(f.StartPath, "seal.png", 1, 0, 500, 120, "QF2", 3, "1,3", 1), "three.pdf");
             Assert.Equal(new[] { 3 }, CrossPages(select));
-            Assert.Equal(0, new PdfSignImp().VerifyPdf(f.Path("qf.pdf"), ""));
             Assert.Equal(0, new PdfSignImp().VerifyPdf(f.Path("qfsel.pdf"), ""));
         }
 
         [Fact]
-        public void SealWithoutSignatureLeavesAFieldWithPlaceholderContents()
+        public void SealsWithoutSignatureAreViewFieldsThatVerifyLeavesOut()
         {
-            PdfSignImp imp = f.Ready("one.pdf", "nosign.pdf");
+            PdfSignImp imp = f.Ready("two.pdf", "nosign.pdf");
             Assert.Equal(0, imp.setPdfStamperNoSign(f.StartPath, "seal.png", 1, 100, 400, 100, "NS", 4));
-            PdfReader reader = new PdfReader(f.Path("nosign.pdf"));
-            PdfDictionary sig = OnlySignature(reader);
-            Assert.Equal(System.Text.Encoding.ASCII.GetBytes("123456"), sig.GetAsString(PdfName.Contents).GetOriginalBytes().Take(6));
-            Assert.NotNull(reader.AcroFields.GetFieldItem(reader.AcroFields.GetSignatureNames().Single()).GetMerged(0).GetAsDict(PdfName.Ap));
-            Assert.Equal(2, imp.VerifyPdf(f.Path("nosign.pdf"), ""));
+            Assert.Equal(0, imp.setReader(f.Path("nosign.pdf"), ""));
+            Assert.Equal(0, imp.setFileStream(f.Path("nosign2.pdf")));
+            Assert.Equal(0, imp.setPdfStamperNoSign(f.StartPath, "seal.png", 2, 100, 400, 100, "NS", 4));
+            PdfReader reader = new PdfReader(f.Path("nosign2.pdf"));
+            foreach (string name in reader.AcroFields.GetSignatureNames())
+            {
+                Assert.Equal(System.Text.Encoding.ASCII.GetBytes("123456"), reader.AcroFields.GetSignatureDictionary(name).GetAsString(PdfName.Contents).GetOriginalBytes().Take(6));
+                Assert.NotNull(reader.AcroFields.GetFieldItem(name).GetMerged(0).GetAsDict(PdfName.Ap));
+            }
+            Assert.Equal(1, imp.VerifyPdf(f.Path("nosign2.pdf"), ""));
+            Assert.Equal(new[] { -7, -7 }, new[] { 0, 1 }.Select(i => imp.IsSignature(f.Path("nosign2.pdf"), imp.getXerf(f.Path("nosign2.pdf"), "", i), "")));
+
+            reader = f.Signed("nosign3.pdf", s => s.setPdfStamperWithImg(f.StartPath, "seal.png", 1, 300, 600, 100, "AFTER", "", 0, 0, 5), "nosign2.pdf");
+            Assert.Equal(0, imp.VerifyPdf(f.Path("nosign3.pdf"), ""));
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(imp.GetAllSignaturesXML(f.Path("nosign3.pdf"), "", false));
+            Assert.Equal("AFTER", doc.SelectSingleNode("/SignaturePdf/signature/signId").InnerText);
+            Assert.Equal(1, doc.SelectNodes("/SignaturePdf/signature").Count);
         }
 
         [Fact]
         public void SealDataIsCheckedByPdfSignatureInfo()
         {
-            string digest = Convert.ToBase64String(System.Security.Cryptography.SHA1.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes("acme-7")));
-            foreach (string check in new[] { digest, "AAAA" })
+            Func<string, string> digest = data => Convert.ToBase64String(System.Security.Cryptography.SHA1.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(data)));
+            string[][] cases = { new[] { "acme-7", digest("acme-7"), "1" }, new[] { "印章-7", digest("印章-7"), "1" }, new[] { "印章-7", "AAAA", "0" } };
+            for (int i = 0; i < cases.Length; i++)
             {
-                PdfSignImp imp = f.Ready("one.pdf", "seal" + check.Length + ".pdf");
-                Assert.Equal(0, imp.setSealData("acme-7", check));
+                PdfSignImp imp = f.Ready("one.pdf", "seal" + i + ".pdf");
+                Assert.Equal(0, imp.setSealData(cases[i][0], cases[i][1]));
                 Assert.Equal(0, imp.setPdfStamperWithText(f.StartPath, "seal.png", 1, 100, 400, 120, "SD", "", 255, 0, 0, 0, 0, 5));
                 Assert.Equal(0, imp.SignPdf(0, ""));
-                string file = f.Path("seal" + check.Length + ".pdf");
+                string file = f.Path("seal" + i + ".pdf");
                 int xref = imp.GetLastSignId(file, "");
                 string info = imp.PdfSignatureInfo(file, xref, "", f.Path("seal.cer"), true);
-                Assert.EndsWith(check == digest ? ";SD;1" : ";SD;0", info);
+                Assert.EndsWith(";SD;" + cases[i][2], info);
                 Assert.Equal(f.Cert.RawData, File.ReadAllBytes(f.Path("seal.cer")));
             }
         }

@@ -33,6 +33,11 @@ namespace WeldaLia.Tests
             Assert.Equal(0, imp.AddSignData(0, "", Convert.ToBase64String(signature)));
             Assert.Equal(0, imp.VerifyPdf(f.Path("outside.pdf"), ""));
             Assert.Equal(Convert.ToBase64String(signature), imp.GetSignResult());
+
+            imp = f.Ready("one.pdf", "outside2.pdf");
+            Assert.Equal(0, imp.setPdfStamperWithText(f.StartPath, "seal.png", 1, 100, 400, 120, "EXT", "", 0, 0, 0, 0, 0, 5));
+            Assert.Equal(2, imp.AddSignData(0, "", "not base64!"));
+            using (File.Open(f.Path("outside2.pdf"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
 
         [Fact]
