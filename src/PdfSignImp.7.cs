@@ -534,12 +534,11 @@ namespace WeldaLia
                         t += charWidth;
                     }
                     //isAngle是上面的maxLenth的值
-                    if (t >= isAngle)
+                    if (t >= isAngle && add > 0 && TextContent[add - 1] != '\n')
                     {
                         // A newline is inserted before the character that crossed the limit. i--
-                        // then re-counts that character on the new line. If one character alone is
-                        // wider than isAngle, or isAngle is 0 or less, this never advances and the
-                        // loop does not end.
+                        // then re-counts that character on the new line, where it stays even when
+                        // it alone is wider than isAngle.
                         TextContent = TextContent.Insert(add, "\n");
                         t = 0;
                         line++;
@@ -651,10 +650,9 @@ namespace WeldaLia
                     //英文单倍
                     t += charWidth;
                 }
-                if (t >= imgWidth)
+                if (t >= imgWidth && add > 0 && TextContent[add - 1] != '\n')
                 {
-                    // This is the same wrapping as GeneratImages. A character wider than imgWidth
-                    // loops forever through the i-- below.
+                    // This is the same wrapping as GeneratImages.
                     TextContent = TextContent.Insert(add, "\n");
                     t = 0;
                     line++;

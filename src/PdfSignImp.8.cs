@@ -291,8 +291,25 @@ namespace WeldaLia
                     for (int i = 1; i <= source.NumberOfPages; i++)
                     {
                         PdfImportedPage page = writer.GetImportedPage(source, i);
+                        Rectangle size = source.GetPageSizeWithRotation(i);
+                        document.SetPageSize(size);
                         document.NewPage();
-                        cb.AddTemplate(page, 0, 0);
+                        // The writer turns a rotated page's content with the page: turn it back.
+                        switch (size.Rotation)
+                        {
+                            case 90:
+                                cb.AddTemplate(page, 0, -1, 1, 0, 0, size.Height);
+                                break;
+                            case 180:
+                                cb.AddTemplate(page, -1, 0, 0, -1, size.Width, size.Height);
+                                break;
+                            case 270:
+                                cb.AddTemplate(page, 0, 1, -1, 0, size.Width, 0);
+                                break;
+                            default:
+                                cb.AddTemplate(page, 0, 0);
+                                break;
+                        }
                     }
                 }
                 exitCode = 0;
@@ -374,11 +391,12 @@ namespace WeldaLia
                     for (int i = 0; i < frames; i++)
                     {
                         picture.SelectActiveFrame(FrameDimension.Page, i);
-                        document.NewPage();
                         using (Bitmap frame = new Bitmap(picture))
                         {
+                            document.SetPageSize(new Rectangle(frame.Width, frame.Height));
+                            document.NewPage();
                             Image page = Image.GetInstance(frame, ImageFormat.Png);
-                            page.ScaleToFit(picture.Width, picture.Height);
+                            page.ScaleToFit(frame.Width, frame.Height);
                             page.SetAbsolutePosition(0, 0);
                             writer.DirectContent.AddImage(page);
                         }

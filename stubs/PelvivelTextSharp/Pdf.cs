@@ -101,6 +101,7 @@ namespace PelvivelTextSharp.text.pdf
         internal readonly P.PdfContentByte Inner;
         internal PdfContentByte(P.PdfContentByte inner) { Inner = inner; }
         public void AddTemplate(PdfImportedPage page, float x, float y) { Inner.AddTemplate(page.Inner, x, y); }
+        public void AddTemplate(PdfImportedPage page, float a, float b, float c, float d, float e, float f) { Inner.AddTemplate(page.Inner, a, b, c, d, e, f); }
         public void AddImage(Image image) { Inner.AddImage(image.Inner); }
     }
 

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using iTextSharp.text.pdf;
 using Xunit;
 
@@ -109,7 +111,8 @@ namespace WeldaLia.Tests
             }
             string twoPages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "two.tif");
             Assert.Equal(0, imp.ConvertTifToPdf(twoPages, f.Path("tif.pdf")));
-            Assert.Equal(2, new PdfReader(f.Path("tif.pdf")).NumberOfPages);
+            PdfReader tif = new PdfReader(f.Path("tif.pdf"));
+            Assert.Equal(new[] { "30x20", "50x40" }, new[] { 1, 2 }.Select(i => tif.GetPageSize(i).Width + "x" + tif.GetPageSize(i).Height));
 
             MakeDocx("doc.docx");
             Assert.Equal(0, imp.ConvertWordToPdf(f.Path("doc.docx"), f.Path("word.pdf")));
@@ -133,15 +136,46 @@ namespace WeldaLia.Tests
             Assert.Equal(-1, imp.ConvertCADToPdf(f.Path("none.dxf"), f.Path("x.pdf")));
         }
 
+        static string Size(PdfReader reader, int page)
+        {
+            iTextSharp.text.Rectangle size = reader.GetPageSizeWithRotation(page);
+            return size.Width + "x" + size.Height + "@" + size.Rotation;
+        }
+
+        /// <summary>The product of the matrices that the page's content sets, in the order it sets them.</summary>
+        static string Ctm(PdfReader reader, int page)
+        {
+            double[] m = { 1, 0, 0, 1, 0, 0 };
+            foreach (Match cm in Regex.Matches(Encoding.ASCII.GetString(reader.GetPageContent(page)), @"(\S+) (\S+) (\S+) (\S+) (\S+) (\S+) cm"))
+            {
+                double[] n = Enumerable.Range(1, 6).Select(k => double.Parse(cm.Groups[k].Value, CultureInfo.InvariantCulture)).ToArray();
+                m = new[] { n[0] * m[0] + n[1] * m[2], n[0] * m[1] + n[1] * m[3], n[2] * m[0] + n[3] * m[2], n[2] * m[1] + n[3] * m[3],
+                    n[4] * m[0] + n[5] * m[2] + m[4], n[4] * m[1] + n[5] * m[3] + m[5] };
+            }
+            return string.Join(" ", m.Select(v => Math.Round(v, 3) + 0.0));
+        }
+
         [Fact]
         public void JoinTwoPdfs()
         {
-            Assert.Equal(0, imp.mergePdfFile(f.Path("two.pdf"), f.Path("three.pdf"), f.Path("joined.pdf")));
+            iTextSharp.text.Document doc = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4.Rotate());
+            PdfWriter.GetInstance(doc, new FileStream(f.Path("turned.pdf"), FileMode.Create));
+            doc.Open();
+            doc.Add(new iTextSharp.text.Paragraph("Page 1 of turned.pdf"));
+            doc.SetPageSize(iTextSharp.text.PageSize.Letter);
+            doc.NewPage();
+            doc.Add(new iTextSharp.text.Paragraph("Page 2 of turned.pdf"));
+            doc.Close();
+
+            Assert.Equal(0, imp.mergePdfFile(f.Path("two.pdf"), f.Path("turned.pdf"), f.Path("joined.pdf")));
             PdfReader joined = new PdfReader(f.Path("joined.pdf"));
-            string[] expected = { "Page 1 of two.pdf", "Page 2 of two.pdf", "Page 1 of three.pdf", "Page 2 of three.pdf", "Page 3 of three.pdf" };
-            Assert.Equal(5, joined.NumberOfPages);
-            for (int i = 1; i <= 5; i++)
+            string[] expected = { "Page 1 of two.pdf", "Page 2 of two.pdf", "Page 1 of turned.pdf", "Page 2 of turned.pdf" };
+            Assert.Equal(4, joined.NumberOfPages);
+            for (int i = 1; i <= 4; i++)
                 Assert.Contains(expected[i - 1], PageText(joined, i));
+            PdfReader two = new PdfReader(f.Path("two.pdf")), turned = new PdfReader(f.Path("turned.pdf"));
+            Assert.Equal(new[] { Size(two, 1), Size(two, 2), Size(turned, 1), Size(turned, 2) }, Enumerable.Range(1, 4).Select(i => Size(joined, i)));
+            Assert.All(Enumerable.Range(1, 4), i => Assert.Equal("1 0 0 1 0 0", Ctm(joined, i)));
             Assert.Equal(-2, imp.mergePdfFile(f.Path("two.pdf"), f.Path("none.pdf"), f.Path("joined2.pdf")));
         }
 
@@ -179,6 +213,14 @@ namespace WeldaLia.Tests
                 Assert.Equal(0, imp.GeneratImages2("合同专用章", dir + font, font, 20, 255, 0, 0, 300, 100));
                 Assert.True(File.Exists(dir + font + "textimag.png"));
             }
+            int one = 0;
+            Assert.True(System.Threading.Tasks.Task.Run(() =>
+            {
+                one = imp.GeneratImages("合", "", dir + "n", 40, 255, 0, 0, 10);
+                height = imp.GeneratImages("合同专用章", "", dir + "n", 40, 255, 0, 0, 10);
+                Assert.Equal(0, imp.GeneratImages2("合同专用章", dir + "z", 0, 20, 255, 0, 0, 0, 100));
+            }).Wait(30000), "a character wider than the wrap width stays on its line");
+            Assert.InRange(height, 5 * one - 5, 5 * one);
             Assert.Equal(1, imp.GeneratImages(" ", "", dir, 20, 0, 0, 0, 1));
             Assert.Equal(1, imp.GeneratImages2("", dir, 0, 20, 0, 0, 0, 300, 100));
             int width = imp.GetimageWidth("abc", 20, 300);
