@@ -328,8 +328,7 @@ namespace PelvivelTextSharp.text.pdf
         /// </summary>
         void DrawSeal()
         {
-            P.PdfTemplate[] app = (P.PdfTemplate[])typeof(P.PdfSignatureAppearance).GetField("_app", Private).GetValue(Inner);
-            if (app[2] != null || signatureGraphic == null || Inner.Layer2Text != "" || Inner.IsInvisible()
+            if (Layers[2] != null || signatureGraphic == null || Inner.Layer2Text != "" || Inner.IsInvisible()
                 || Inner.Render != P.PdfSignatureAppearance.SignatureRender.GraphicAndDescription)
                 return;
             iTextSharp.text.Image g = signatureGraphic.Inner;
@@ -350,13 +349,18 @@ namespace PelvivelTextSharp.text.pdf
             return t;
         }
 
+        /// <summary>The appearance layers n0 to n4 that the library caches.</summary>
+        P.PdfTemplate[] Layers
+        {
+            get { return (P.PdfTemplate[])typeof(P.PdfSignatureAppearance).GetField("_app", Private).GetValue(Inner); }
+        }
+
         void ResetLayers()
         {
-            Type t = typeof(P.PdfSignatureAppearance);
-            P.PdfTemplate[] app = (P.PdfTemplate[])t.GetField("_app", Private).GetValue(Inner);
+            P.PdfTemplate[] app = Layers;
             for (int i = 0; i < app.Length; i++)
                 app[i] = null;
-            t.GetField("_frm", Private).SetValue(Inner, null);
+            typeof(P.PdfSignatureAppearance).GetField("_frm", Private).SetValue(Inner, null);
         }
 
         /// <summary>
