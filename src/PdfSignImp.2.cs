@@ -52,7 +52,7 @@ namespace WeldaLia
                  Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
                  Bitmap img = new Bitmap(image.Height, image.Height);
                  Graphics g1 = System.Drawing.Graphics.FromImage(img);
-                 if (imgSource != "")
+                 if (imgSource != "" && System.IO.File.Exists(imgSource))
                  {
                      if (System.IO.File.Exists(imgSource))
                      {
@@ -81,6 +81,8 @@ namespace WeldaLia
                          ColorMatrix clrMatrix = new ColorMatrix(ptsArray);
                          ia.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                          g1.DrawImage((Image)img3, new Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0, image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, ia);
+                         img3.Dispose();
+                         ia.Dispose();
                          g1.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), new Rectangle(0, 0, image.Width, image.Height),
                          GraphicsUnit.Pixel);
                          g1.Dispose();
@@ -100,6 +102,7 @@ namespace WeldaLia
                      img.Save(memimg, ImageFormat.Png);
                      memimg.GetBuffer();
                      img5 = PelvivelTextSharp.text.Image.GetInstance(img, ImageFormat.Png);
+                     img.Dispose();
                  sap.SetCrypto(null, chain, null, null);
                  sap.Reason = signId;
                  sap.Acro6Layers = true;
@@ -507,12 +510,18 @@ namespace WeldaLia
             catch (System.Exception e)
             {
                 
-                System.IO.FileStream fs = new System.IO.FileStream("C://stampTgLog.txt",System.IO.FileMode.Append);
-                System.Text.UTF8Encoding utf8=new System.Text.UTF8Encoding();
-                byte[] bytes = utf8.GetBytes(e.Message);
-                fs.Write(bytes,0,bytes.Length);
-                fs.Flush();
-                fs.Close();
+                try
+                {
+                    System.IO.FileStream fs = new System.IO.FileStream("C://stampTgLog.txt",System.IO.FileMode.Append);
+                    System.Text.UTF8Encoding utf8=new System.Text.UTF8Encoding();
+                    byte[] bytes = utf8.GetBytes(e.Message);
+                    fs.Write(bytes,0,bytes.Length);
+                    fs.Flush();
+                    fs.Close();
+                }
+                catch (System.Exception)
+                {
+                }
 
                 reader.Close();
                 fsPdf.Close();

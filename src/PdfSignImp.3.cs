@@ -83,7 +83,7 @@ namespace WeldaLia
                         tempSignature.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         tempSignature.FieldName = sap.FieldName + "_QF_" + i;
                         tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, vDate);
-                        tempSignature.Page = i;
+                        tempSignature.Page = onePageNum;
                         PelvivelTextSharp.text.Rectangle rectTempSign = new PelvivelTextSharp.text.Rectangle(imgX, y - width, imgX + width, y);
                         rectTempSign.Normalize();
 
@@ -99,6 +99,7 @@ namespace WeldaLia
                         tempSignature.SetAppearance(PelvivelTextSharp.text.pdf.PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
 
                         stp.AddAnnotation(tempSignature, onePageNum);
+                        imgsub.Dispose();
                     }
 
                     onePageNum = System.Convert.ToInt32(pageList[0]);           //0页盖章图片长度调整
@@ -251,7 +252,7 @@ namespace WeldaLia
                                 tempSignature.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                                 tempSignature.FieldName = sap.FieldName + "_QF_" + k;
                                 tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, vDate);
-                                tempSignature.Page = k;
+                                tempSignature.Page = onePageNum;
                                 PelvivelTextSharp.text.Rectangle rectTempSign = new PelvivelTextSharp.text.Rectangle(imgXTemp, y - width, imgXTemp + width, y);
                                 rectTempSign.Normalize();
 
@@ -432,13 +433,13 @@ namespace WeldaLia
 
                     #endregion
                 }
-
+                img.Dispose();
             }
             catch (Exception ex)
             {
                 reader.Close();
                 fsPdf.Close();
-                stp.Close();
+                try { stp.Close(); } catch (Exception) { }
                 System.GC.Collect(); //强制GC资源回收
 
                 resultFlag = 1;

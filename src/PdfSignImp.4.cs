@@ -80,6 +80,7 @@ namespace WeldaLia
                         sap.SignatureGraphic = Image.GetInstance(bitmap, System.Drawing.Imaging.ImageFormat.Png);
                         signature.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
                         stp.AddAnnotation(signature, pn);
+                        bitmap.Dispose();
                     }
 
                     //画第一页的签名
@@ -300,7 +301,7 @@ namespace WeldaLia
             {
                 reader.Close();
                 fsPdf.Close();
-                stp.Close();
+                try { stp.Close(); } catch (Exception) { }
                 System.GC.Collect();
                 rtnValue = 1;
             }
@@ -343,6 +344,8 @@ namespace WeldaLia
 
                 for (int i = 0; i < sizes.Length; i++)
                 {
+                    if (crFont != null)
+                        crFont.Dispose();
                     crFont = new System.Drawing.Font("Arial Black", sizes[i], FontStyle.Bold);
                     crSize = g.MeasureString(textContent, crFont);
                     if ((ushort)crSize.Width < (ushort)image.Width)
@@ -351,6 +354,8 @@ namespace WeldaLia
 
                 Brush bush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(50, red, green, blue));
                 g.DrawString(textContent, crFont, bush, ((image.Width - crSize.Width) / 2), image.Height / 2 - crSize.Height / 2, StringFormat.GenericDefault);
+                crFont.Dispose();
+                bush.Dispose();
             }
 
 
@@ -386,7 +391,7 @@ namespace WeldaLia
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.InterpolationMode = InterpolationMode.High;
 
-            if (imgSource != "")
+            if (imgSource != "" && File.Exists(imgSource))
             {
                 if (File.Exists(imgSource))
                 {
@@ -399,6 +404,7 @@ namespace WeldaLia
                         bitmap.MakeTransparent(System.Drawing.Color.White);
                         g.DrawImage(bitmap, new System.Drawing.Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0,
                                     image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, imageAttributes);
+                        bitmap.Dispose();
 
                         g.DrawImage(image, new System.Drawing.Rectangle(0, 0, image.Width, image.Height), 0, 0,
                                image.Width, image.Height, GraphicsUnit.Pixel, imageAttributes);
@@ -427,7 +433,7 @@ namespace WeldaLia
         /// </summary>
         /// <param name="startPath">pdf文件路径</param>
         /// <param name="imgFileName">QR(2维码）图像文件名</param>
-        /// <param name="pageNo">签名盖印的页码(0表示第一页)</param>
+        /// <param name="pageNo">签名盖印的页码(1表示第一页)</param>
         /// <param name="x">签名盖印位置的X坐标</param>
         /// <param name="y">签名盖印位置的Y坐标</param>
         /// <param name="width">签名盖印区域的宽度</param>
@@ -487,7 +493,7 @@ namespace WeldaLia
                     bp.RotateFlip(RotateFlipType.Rotate90FlipNone);
 
                 bp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                byte[] imgStr = ms.GetBuffer();
+                byte[] imgStr = ms.ToArray();
                 Image gif = Image.GetInstance(bp, System.Drawing.Imaging.ImageFormat.Png);
                 bp.Dispose();
                 sigantureInfoTmp.imageContent = Convert.ToBase64String(imgStr);
@@ -559,11 +565,17 @@ namespace WeldaLia
             }
             catch (Exception e)
             {
-                FileStream fs = new FileStream(@"C://pelvivelTgLog.txt", FileMode.Append);
-                Byte[] info = new UTF8Encoding(true).GetBytes(e.Message);
-                fs.Write(info, 0, info.Length);
-                fs.Flush();
-                fs.Close();
+                try
+                {
+                    FileStream fs = new FileStream(@"C://pelvivelTgLog.txt", FileMode.Append);
+                    Byte[] info = new UTF8Encoding(true).GetBytes(e.Message);
+                    fs.Write(info, 0, info.Length);
+                    fs.Flush();
+                    fs.Close();
+                }
+                catch (System.Exception)
+                {
+                }
 
                 reader.Close();
                 fsPdf.Close();

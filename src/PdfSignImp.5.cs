@@ -52,6 +52,7 @@ namespace WeldaLia
             DateTime dt = DateTime.Now;
             String fileSuffix = dt.ToString ("yyyyMMddHHmmss"); //Добавление к имени файла, PDF документа, созданного модулем, даты и времени 
             String stampFile = TempPath + "\\tempstampfile" + fileSuffix + ".pdf"; //полный путь к новому файлу
+            System.Drawing.Image bitmapImg = null;
             try
             {
             
@@ -80,7 +81,7 @@ namespace WeldaLia
                 }
 
 	            //获得图片信息，生成iText用的图片bitmap Image数据
-                System.Drawing.Image bitmapImg = System.Drawing.Image.FromFile(startPath + imgFileName, true);
+                bitmapImg = System.Drawing.Image.FromFile(startPath + imgFileName, true);
 
                 System.Drawing.Bitmap bitmapImgTime=opacityImg(bitmapImg, textContent, red, green, blue);
 
@@ -99,7 +100,7 @@ namespace WeldaLia
                 }
 
                 bitmapImgTime.Save(msTime, ImageFormat.Png);
-                byte[] timeMsBuf = msTime.GetBuffer();
+                byte[] timeMsBuf = msTime.ToArray();
                 PelvivelTextSharp.text.Image timeImg = PelvivelTextSharp.text.Image.GetInstance(bitmapImgTime, ImageFormat.Png);
                 bitmapImgTime.Dispose();
                 sigantureInfoTmp.imageContent = Convert.ToBase64String(timeMsBuf);
@@ -188,12 +189,20 @@ namespace WeldaLia
             catch (Exception ex)
             {
 
-                FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
-                byte[] messageBytes = new UTF8Encoding().GetBytes(ex.Message);
+                try
+                {
+                    FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
+                    byte[] messageBytes = new UTF8Encoding().GetBytes(ex.Message);
 
-                file.Write(messageBytes, 0, messageBytes.Length);
-                file.Flush();
-                file.Close();
+                    file.Write(messageBytes, 0, messageBytes.Length);
+                    file.Flush();
+                    file.Close();
+                }
+                catch (System.Exception)
+                {
+                }
+                if (bitmapImg != null)
+                    bitmapImg.Dispose();
                 reader.Close();
                 fsPdf.Close();
                 GC.Collect();
@@ -276,8 +285,9 @@ namespace WeldaLia
                 }
 
                 bitmapImgSeal.Save(msSeal, ImageFormat.Png);
-                byte[] sealMsBuf = msSeal.GetBuffer();
+                byte[] sealMsBuf = msSeal.ToArray();
                 PelvivelTextSharp.text.Image sealImg = PelvivelTextSharp.text.Image.GetInstance(bitmapImgSeal, ImageFormat.Png);
+                bitmapImgSeal.Dispose();
                 sigantureInfoTmp.imageContent = Convert.ToBase64String(sealMsBuf);
 
                 sap.SetCrypto(null, chain, null, null);
@@ -404,12 +414,18 @@ namespace WeldaLia
             }
             catch (Exception ex)
             {
-                FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
-                byte[] messageBytes = new UTF8Encoding().GetBytes(ex.Message);
+                try
+                {
+                    FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
+                    byte[] messageBytes = new UTF8Encoding().GetBytes(ex.Message);
 
-                file.Write(messageBytes, 0, messageBytes.Length);
-                file.Flush();
-                file.Close();
+                    file.Write(messageBytes, 0, messageBytes.Length);
+                    file.Flush();
+                    file.Close();
+                }
+                catch (System.Exception)
+                {
+                }
                 iResult = 1;
             }
             return iResult;
@@ -493,7 +509,7 @@ namespace WeldaLia
                 {
                     return 1;
                 }
-                if (timestampUrl != "")
+                if (isTimestampEnable == 1 && !String.IsNullOrEmpty(timestampUrl))
                 {
                     CmsSignedData data = new CmsSignedData(macResult);
                     SignerInformationStore signers = data.GetSignerInfos();
@@ -532,20 +548,26 @@ namespace WeldaLia
                 sap.Close(pkcs7Dictionary);
                 if (mergePdfInfo)
                 {
-                    sigantureInfoTmp.timestampUrl = timestampUrl;
+                    sigantureInfoTmp.timestampUrl = isTimestampEnable == 1 ? timestampUrl : "";
                     mergeSignInfos.Add(sigantureInfoTmp);
                 }
                 signResult = Convert.ToBase64String(macResult);
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
-                FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
                 string warning = ex.Message;
-                byte[] messageBytes = new UTF8Encoding().GetBytes(warning);
+                try
+                {
+                    FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
+                    byte[] messageBytes = new UTF8Encoding().GetBytes(warning);
 
-                file.Write(messageBytes, 0, messageBytes.Length);
-                file.Flush();
-                file.Close();
+                    file.Write(messageBytes, 0, messageBytes.Length);
+                    file.Flush();
+                    file.Close();
+                }
+                catch (System.Exception)
+                {
+                }
                 if (warning.Contains("该密钥集未被定义"))
                 {
                     iResult = 4;
@@ -560,12 +582,18 @@ namespace WeldaLia
             }
             catch(Exception ex)
             {
-                FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
-                byte[] messageBytes = new UTF8Encoding().GetBytes(ex.Message);
+                try
+                {
+                    FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
+                    byte[] messageBytes = new UTF8Encoding().GetBytes(ex.Message);
 
-                file.Write(messageBytes, 0, messageBytes.Length);
-                file.Flush();
-                file.Close();
+                    file.Write(messageBytes, 0, messageBytes.Length);
+                    file.Flush();
+                    file.Close();
+                }
+                catch (System.Exception)
+                {
+                }
                 iResult = 2;
             }
             finally
@@ -631,12 +659,18 @@ namespace WeldaLia
             catch (Exception ex)
             {
 
-                FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
-                byte[] messageBytes = new UTF8Encoding().GetBytes(ex.StackTrace);
+                try
+                {
+                    FileStream file = new FileStream("C://pelvivelTgLog.txt", FileMode.Append);
+                    byte[] messageBytes = new UTF8Encoding().GetBytes(ex.StackTrace);
 
-                file.Write(messageBytes, 0, messageBytes.Length);
-                file.Flush();
-                file.Close();
+                    file.Write(messageBytes, 0, messageBytes.Length);
+                    file.Flush();
+                    file.Close();
+                }
+                catch (System.Exception)
+                {
+                }
                 return null;
             }
         }
@@ -669,7 +703,7 @@ namespace WeldaLia
 			}
 			store.Close();
             //打开制定的PDF文档
-			byte[] strPassword = System.Text.Encoding.Default.GetBytes(password);
+			byte[] strPassword = password == null ? null : System.Text.Encoding.Default.GetBytes(password);
             PdfReader reader = new PdfReader(fileName, strPassword);
 			ArrayList basicFields= reader.AcroForm.Fields;
 			AcroFields acroFields = reader.AcroFields;
@@ -714,7 +748,7 @@ namespace WeldaLia
 						}
 					}
   				//验证结果包含，签名人， 签名时间以及签名是否经过修改过
-       		    result += String.Format("{0};{1};{2}",PdfPKCS7.GetSubjectFields(pk.SigningCertificate).GetField("CN").TrimEnd(new char[]{'\0'}), date.ToString("yyyy-MM-dd hh:mm:ss"), verifyResult?"0":"1");
+       		    result += String.Format("{0};{1};{2}",PdfPKCS7.GetSubjectFields(pk.SigningCertificate).GetField("CN").TrimEnd(new char[]{'\0'}), date.ToString("yyyy-MM-dd HH:mm:ss"), verifyResult?"0":"1");
                     // Verifying the chain
   				    Object[] fails = PdfPKCS7.VerifyCertificates(certs, ks, null, date);
   				    if (fails == null){

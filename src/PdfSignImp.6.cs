@@ -54,6 +54,7 @@ namespace WeldaLia
                 PdfReader reader = new PdfReader(fileName, bytesPassword);
                 if (reader.AcroForm == null)
                 {
+                    reader.Close();
                     return 0;
                 }
                 ArrayList fields = reader.AcroForm.Fields;
@@ -69,9 +70,11 @@ namespace WeldaLia
                     string fieldName = info.Name;
                     if (i == flag)
                     {
+                        reader.Close();
                         return Xref;
                     }
                 }
+                reader.Close();
                 return 0;
             }
             catch (Exception)
@@ -208,7 +211,7 @@ namespace WeldaLia
                     document.NewPage();
                     cb.AddTemplate(page, 0, 0);
                 }
-                ArrayList bookMarks = SimpleBookmark.GetBookmark(reader);
+                ArrayList bookMarks = SimpleBookmark.GetBookmark(reader) ?? new ArrayList();
 
                 int count = bookMarks.Count;
 
@@ -351,6 +354,7 @@ namespace WeldaLia
                 PdfReader reader = new PdfReader(fileName, bytesPassword);
                 if (reader.AcroForm == null)
                 {
+                    reader.Close();
                     return 1;
                 }
                 ArrayList fields = reader.AcroForm.Fields;
@@ -408,6 +412,7 @@ namespace WeldaLia
                             exitCode = 0;
                     }
                 }
+                reader.Close();
                 // The return values are 1 for no signature found, 0 when every signature is valid,
                 // -1 for any failure, and 2 when the file cannot be read.
                 if (!isSigned)
@@ -625,6 +630,8 @@ namespace WeldaLia
                     MemoryStream ms = new MemoryStream(Convert.FromBase64String(Indent.SelectSingleNode("imageContent").InnerText));
                     Bitmap temp = new Bitmap(ms);
                     PelvivelTextSharp.text.Image tempImg = PelvivelTextSharp.text.Image.GetInstance(temp, System.Drawing.Imaging.ImageFormat.Png);
+                    temp.Dispose();
+                    ms.Dispose();
 
                     sap.SetVisibleSignature(rect2, page, sap.FieldName);
                     // Only the certificate chain is set, with no private key, because the
@@ -694,7 +701,8 @@ namespace WeldaLia
                 // reader and fsPdf are closed here again even on success, so these calls must
                 // tolerate objects that are already closed.
                 reader.Close();
-                fsPdf.Close();
+                if (fsPdf != null)
+                    fsPdf.Close();
                 try
                 {
                     //清理数据

@@ -54,8 +54,7 @@ namespace WeldaLia
                     //最后一次签名验证
                     if (!af.IsLastSignature(name))
                     {
-                        // The reader is not closed on this early return, so the file stays open
-                        // until the reader is collected.
+                        pdfReader.Close();
                         return 5;//文件已有签名，不能附加签名
                     }
                     // A field whose name contains "_QF_" is checked under the part of its name
@@ -186,9 +185,8 @@ namespace WeldaLia
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
                 int n = ((PdfIndirectReference)fi.Ref).Number;
                 String name = fi.Name;
-                // Every field apart from "_QF_" fields is passed to VerifySignature, including
-                // fields that are not signatures. The names list is not consulted here.
-                if (name.Contains("_QF_"))
+                // "_QF_" fields and fields that are not signatures are skipped.
+                if (name.Contains("_QF_") || !names.Contains(name))
                 { //签名框跳过
                     continue;
                 }
@@ -264,11 +262,10 @@ namespace WeldaLia
                         bool isCsp = false;
                         if (verifySeal)
                         {
-                            // With verifySeal set, the signature must carry a ContactInfo string.
-                            // A missing entry makes GetAsString return null, and ToString then
-                            // throws.
+                            // With verifySeal set, the signature must carry a ContactInfo string;
+                            // a missing entry reads as empty and fails the check.
                             PdfDictionary pdfDict = af.GetSignatureDictionary(name);
-                            string ContactInfo = pdfDict.GetAsString(PdfName.CONTACTINFO).ToString();
+                            string ContactInfo = Convert.ToString(pdfDict.GetAsString(PdfName.CONTACTINFO));
                             isCsp = !validSealInfo(ContactInfo);
                         }
 
@@ -306,10 +303,8 @@ namespace WeldaLia
 
 
 
-                        // The "hh" format is a 12-hour clock with no AM/PM marker, so 13:05 and
-                        // 01:05 print the same. Semicolons inside the CN or Reason would break the
-                        // field split.
-                        result = result + string.Format("{0};{1};{2};{3}", signerName, signTime.ToString("yyyy-MM-dd hh:mm:ss"), reason, isCsp ? "0" : "1");
+                        // Semicolons inside the CN or Reason would break the field split.
+                        result = result + string.Format("{0};{1};{2};{3}", signerName, signTime.ToString("yyyy-MM-dd HH:mm:ss"), reason, isCsp ? "0" : "1");
                         break;
                     }
                 }
@@ -481,6 +476,8 @@ namespace WeldaLia
                        Color.FromArgb(red, green, blue), Color.FromArgb(red, green, blue), 1.2f, true);
                     //绘制"文本"  , 画刷,X, Y
                     g.DrawString(TextContent, font, brush, 2, 2);
+                    font.Dispose();
+                    brush.Dispose();
                     // White is keyed out to transparency after drawing. This means text drawn in
                     // pure white (255,255,255) also vanishes.
                     image.MakeTransparent(Color.White);
@@ -861,7 +858,7 @@ namespace WeldaLia
                             if (names.Contains(name2))
                             {
                                 PdfDictionary pdfDict = af.GetSignatureDictionary(name2);
-                                string ContactInfo = pdfDict.GetAsString(PdfName.CONTACTINFO).ToString();
+                                string ContactInfo = Convert.ToString(pdfDict.GetAsString(PdfName.CONTACTINFO));
                                 //签名域所在页码
                                 float ct2 = af.GetFieldPositions(name)[0];
                                 if (isForType)
@@ -971,6 +968,7 @@ namespace WeldaLia
                 {
                     resultCode = -4;
                 }
+                reader.Close();
             }
             else
             { //删除多个印章
@@ -997,12 +995,12 @@ namespace WeldaLia
                         acroFields3.RemoveField(names[index].ToString());
                         string field1 = names[index].ToString() + "delete";
                         int qq = 1;
-                        // The placeholder name gets "delete" plus a counter appended until it no
-                        // longer clashes with an existing signature name. For example, "sig"
-                        // becomes "sigdelete", then "sigdelete1", then "sigdelete12".
+                        // The placeholder name gets "delete" plus a counter until it no longer
+                        // clashes with an existing signature name. For example, "sig" becomes
+                        // "sigdelete", then "sigdelete1", then "sigdelete2".
                         while (names.Contains(field1))
                         {
-                            field1 = field1 + qq;
+                            field1 = names[index].ToString() + "delete" + qq;
                             qq += 1;
                         }
 
@@ -1169,10 +1167,11 @@ namespace WeldaLia
             else
             {
                 //删除多个印章
+                reader.Close();
                 return 5;
             }
 
-
+            reader.Close();
             return resultCode;
         }
     }

@@ -134,7 +134,7 @@ namespace WeldaLia
                 int next = 1;
                 while (names.Contains(sigName))
                 {
-                    sigName = sigName + next;
+                    sigName = sap.FieldName + "_VIEW_" + next;
                     next++;
                 }
                 sap.SetVisibleSignature(new Rectangle(x, y - width, x + width, y), pageNo, sigName);

@@ -175,6 +175,10 @@ namespace WeldaLia
                 {
                     pfxStream.Close();
                 }
+                if (null != fsPdf)
+                {
+                    fsPdf.Close();
+                }
                 if (null != tempReader)
                 {
                     tempReader.Close();
@@ -207,8 +211,8 @@ namespace WeldaLia
 
                 if (tempReader.IsEncrypted() && !tempReader.IsOpenedWithFullPermissions)
                 {
-                    reader.Close();
                     result = -2;
+                    return result;
                 }
 
                 ArrayList fieldList = tempReader.AcroForm.Fields;
@@ -250,7 +254,7 @@ namespace WeldaLia
                 int next = 1;
                 while (signaturesNames.Contains(sigName))
                 {
-                    sigName = sigName + next;
+                    sigName = fileNameStr + "_QRCode_" + next;
                     next++;
                 }
 
@@ -260,6 +264,7 @@ namespace WeldaLia
                 appearance.Layer2Text = "";
                 appearance.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                 appearance.SignatureGraphic = Image.GetInstance(bmpimg, ImageFormat.Jpeg);
+                bmpimg.Dispose();
 
                 PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                 appearance.CryptoDictionary = dic;
@@ -321,8 +326,8 @@ namespace WeldaLia
 
                 if (tempReader.IsEncrypted() && !tempReader.IsOpenedWithFullPermissions)
                 {
-                    reader.Close();
                     result = -2;
+                    return result;
                 }
 
                 string _tempPath = System.Environment.GetEnvironmentVariable("TEMP");
@@ -354,7 +359,7 @@ namespace WeldaLia
                     int next = 1;
                     while (signaturesNames.Contains(sigName))
                     {
-                        sigName = sigName + next;
+                        sigName = appearance.FieldName + "_QRCode" + next;
                         next++;
                     }
 
@@ -460,6 +465,8 @@ namespace WeldaLia
 
                     for (int i = 0; i < ii.Length; i++)
                     {
+                        if (font != null)
+                            font.Dispose();
                         font = new System.Drawing.Font("Arial Black", ii[i], FontStyle.Bold);
                         size = g.MeasureString(textContent, font);
                         if ((ushort)size.Width < (ushort)image.Width)
@@ -469,14 +476,18 @@ namespace WeldaLia
                     }
                     Brush bsh = new SolidBrush(System.Drawing.Color.FromArgb(30, red, green, blue));
                     g.DrawString(textContent, font, bsh, (image.Width - size.Width) / 2, image.Height / 2 - (size.Height / 2), StringFormat.GenericDefault);
+                    font.Dispose();
+                    bsh.Dispose();
                 }
                 g.Dispose();
+                image.Dispose();
 
                 bmp.MakeTransparent(System.Drawing.Color.White);
                 MemoryStream m = new MemoryStream();
                 bmp.Save(m, ImageFormat.Png);
-                byte[] imageBytes = m.GetBuffer();
+                byte[] imageBytes = m.ToArray();
                 Image img = Image.GetInstance(bmp, ImageFormat.Png);
+                bmp.Dispose();
 
                 // 设定签名
                 sap.SetCrypto(null, chain, null, null);

@@ -54,6 +54,11 @@ namespace WeldaLia.Tests
             Assert.Equal(0, imp.AddBarcodeImg(f.Path("once.pdf"), f.Path("qrimg.pdf"), "", f.Path("qr.png"), 450, 650, 1, xrefs[0]));
             PdfReader withImg = new PdfReader(f.Path("qrimg.pdf"));
             Assert.Contains("Signature1_QRCode_", withImg.AcroFields.Fields.Keys);
+
+            using (FileStream os = new FileStream(f.Path("qr-locked.pdf"), FileMode.Create))
+                PdfEncryptor.Encrypt(new PdfReader(f.Path("one.pdf")), os, true, "user", "owner", PdfWriter.ALLOW_PRINTING);
+            Assert.Equal(-2, imp.AddBarcode(f.Path("qr-locked.pdf"), f.Path("qr-locked1.pdf"), "user", "hello", 400, 700, 1));
+            Assert.Equal(-2, imp.AddBarcodeImg(f.Path("qr-locked.pdf"), f.Path("qr-locked2.pdf"), "user", f.Path("qr.png"), 450, 650, 1, 0));
         }
 
         static List<string> Titles(string path)

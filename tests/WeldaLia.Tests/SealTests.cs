@@ -76,6 +76,22 @@ namespace WeldaLia.Tests
             File.Delete("C:/pelvivelTgLog.txt");
             Assert.Equal(1, imp.setPdfStamperWithText(f.StartPath, "no-such.png", 1, 100, 400, 120, "S", "", 0, 0, 0, 0, 0, 5));
             Assert.True(File.Exists("C:/pelvivelTgLog.txt"));
+
+            // The error codes still come back when the error logs can't be written.
+            File.Delete("C:/pelvivelTgLog.txt");
+            Directory.CreateDirectory("C:/pelvivelTgLog.txt");
+            Directory.CreateDirectory("C:/stampTgLog.txt");
+            try
+            {
+                Assert.Equal(1, f.Ready("one.pdf", "nolog1.pdf").setPdfStamperWithText2(f.StartPath, "no-such.png", 1, 100, 400, 120, 60, "S", "", 0, 0, 0, 0, 0, 5));
+                Assert.Equal(1, f.Ready("one.pdf", "nolog2.pdf").setMutiPdfStamperText(f.StartPath, "no-such.png", 1, 100, 400, 120, "S", "", 0, 0, 0, 1, "", 0, 0, 5));
+                Assert.Equal(1, f.Ready("one.pdf", "nolog3.pdf").setQFPdfStamper(f.StartPath, "no-such.png", 1, 100, 400, 120, "S"));
+            }
+            finally
+            {
+                Directory.Delete("C:/pelvivelTgLog.txt");
+                Directory.Delete("C:/stampTgLog.txt");
+            }
         }
 
         [Theory]
@@ -125,6 +141,8 @@ namespace WeldaLia.Tests
         {
             PdfReader text = f.Signed("pos.pdf", imp => imp.setMutiSignStamperText(f.StartPath, "seal.png", 100, "P1", "POS", 255, 0, 0, "100,400,1;300,600,2;200,200,3"), "three.pdf");
             PdfReader img = f.Signed("posimg.pdf", imp => imp.setMutiSignStamperImg(f.StartPath, "seal.png", 80, "P2", "", "100,400,1;300,600,2"), "three.pdf");
+            PdfReader noMark = f.Signed("posnomark.pdf", imp => imp.setMutiSignStamperImg(f.StartPath, "seal.png", 80, "P3", f.Path("no-such.png"), "100,400,1"), "three.pdf");
+            Assert.Contains(PdfReader.GetStreamBytes(SealImage(noMark, noMark.AcroFields.GetSignatureNames().Single())), b => b != 0);
             Assert.Equal(new[] { 2, 3 }, CrossPages(text));
             float[] second = text.AcroFields.GetFieldPositions(text.AcroFields.Fields.Keys.Single(n => n.EndsWith("_QF_1")));
             Assert.Equal(new float[] { 2, 300, 500, 400, 600 }, second);
@@ -132,13 +150,26 @@ namespace WeldaLia.Tests
             Assert.Equal(0, new PdfSignImp().VerifyPdf(f.Path("posimg.pdf"), ""));
         }
 
+        /// <summary>The layer of a widget's appearance that holds its seal graphic.</summary>
+        static PrStream SealLayer(PdfReader reader, string field)
+        {
+            PdfDictionary ap = reader.AcroFields.GetFieldItem(field).GetMerged(0).GetAsDict(PdfName.Ap);
+            PdfStream frm = ap.GetAsStream(PdfName.N).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("FRM"));
+            return (PrStream)frm.GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("n2"));
+        }
+
+        static PrStream SealImage(PdfReader reader, string field)
+        {
+            PrStream n2 = SealLayer(reader, field);
+            string name = Regex.Match(Encoding.ASCII.GetString(PdfReader.GetStreamBytes(n2)), @"cm /(\S+) Do").Groups[1].Value;
+            return (PrStream)n2.GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName(name));
+        }
+
         /// <summary>Where a widget's seal graphic is drawn on its page: left, right and width.</summary>
         static float[] Drawn(PdfReader reader, string field)
         {
             float[] at = reader.AcroFields.GetFieldPositions(field);
-            PdfDictionary ap = reader.AcroFields.GetFieldItem(field).GetMerged(0).GetAsDict(PdfName.Ap);
-            PdfStream frm = ap.GetAsStream(PdfName.N).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("FRM"));
-            PrStream n2 = (PrStream)frm.GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("n2"));
+            PrStream n2 = SealLayer(reader, field);
             Match m = Regex.Match(Encoding.ASCII.GetString(PdfReader.GetStreamBytes(n2)), @"([\d.]+) 0 0 [\d.]+ ([\d.]+) [\d.]+ cm /img");
             float left = at[1] + float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
             float width = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);

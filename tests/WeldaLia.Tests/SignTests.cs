@@ -72,6 +72,7 @@ namespace WeldaLia.Tests
             Assert.Equal(2, doc.SelectNodes("/SignaturePdf/signature").Count);
             Assert.Equal(Convert.ToBase64String(outside), doc.SelectSingleNode("/SignaturePdf/signature[2]/signContent").InnerText);
 
+            Assert.Equal(5, new PdfSignImp().mergePdf(f.Path("two.pdf"), "", "not xml", f.Path("merged.pdf")));
             Assert.Equal(0, imp.mergePdf(f.Path("two.pdf"), "", info, f.Path("merged.pdf")));
             byte[] original = File.ReadAllBytes(f.Path("two.pdf"));
             PdfReader merged = new PdfReader(f.Path("merged.pdf"));

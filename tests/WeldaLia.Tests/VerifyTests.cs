@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Asn1.X509;
@@ -71,9 +73,21 @@ namespace WeldaLia.Tests
             string[] trusted = imp.VerifyPdfSignature(f.Path("once.pdf"), xref, "").Split(';');
             Assert.Equal("Test Signer", trusted[0]);
             Assert.Equal(new[] { "1", "1" }, trusted.Skip(2));
+            // once.pdf with its signing time changed to the afternoon, in a string of the same length
+            string latin = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(f.Path("once.pdf")));
+            latin = Regex.Replace(latin, @"/M\(D:\d{14}[+-]\d\d'\d\d'\)", "/M(D:20261214153000+00'00')");
+            File.WriteAllBytes(f.Path("afternoon.pdf"), Encoding.GetEncoding(28591).GetBytes(latin));
+            string afternoon = PdfDate.Decode("D:20261214153000+00'00'").ToString("yyyy-MM-dd HH:mm:ss");
+            Assert.Equal(afternoon, imp.VerifyPdfSignature(f.Path("afternoon.pdf"), xref, "").Split(';')[1]);
+            Assert.Equal(afternoon, imp.PdfSignatureInfo(f.Path("afternoon.pdf"), xref, "", f.Path("out.cer"), false).Split(';')[1]);
 
             Assert.Equal(0, imp.SilenceSign(f.Path("one.pdf"), f.Path("stranger.pdf"), StrangerPfx(), "pw", f.Path("seal.png"), 200, 300, 1, 100));
-            string[] stranger = imp.VerifyPdfSignature(f.Path("stranger.pdf"), imp.GetLastSignId(f.Path("stranger.pdf"), ""), "").Split(';');
+            int strangerXref = imp.GetLastSignId(f.Path("stranger.pdf"), "");
+            string[] stranger = imp.VerifyPdfSignature(f.Path("stranger.pdf"), strangerXref, "").Split(';');
+            string[] info = imp.PdfSignatureInfo(f.Path("stranger.pdf"), strangerXref, "", f.Path("stranger.cer"), true).Split(';');
+            // A signature without seal data fails the seal check and is counted when no type is asked for.
+            Assert.Equal("0", info[3]);
+            Assert.Equal(1, imp.GetSignNumberByType(f.Path("stranger.pdf"), "", "0", "0"));
             Assert.Equal("Stranger", stranger[0]);
             Assert.Equal("1", stranger[2]);
             Assert.True(int.Parse(stranger[3]) < 0);
@@ -120,6 +134,13 @@ namespace WeldaLia.Tests
             string all = imp.AllPdfSignInfo(f.Path("twice.pdf"), "");
             Assert.Equal(2, all.Split(new[] { "serialNum=" + serial + ";" }, StringSplitOptions.None).Length - 1);
             Assert.StartsWith("CN=Test Signer", all);
+            using (FileStream os = File.Create(f.Path("once-form.pdf")))
+            {
+                PdfStamper stamper = new PdfStamper(new PdfReader(f.Path("once.pdf")), os, '\0', true);
+                stamper.AddAnnotation(new TextField(stamper.Writer, new iTextSharp.text.Rectangle(100, 100, 200, 120), "note").GetTextField(), 1);
+                stamper.Close();
+            }
+            Assert.Equal("CN=Test Signer,O=WeldaLia Test,serialNum=" + serial + ";", imp.AllPdfSignInfo(f.Path("once-form.pdf"), ""));
 
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(imp.GetAllSignaturesXML(f.Path("twice.pdf"), "", false));
