@@ -54,41 +54,38 @@ namespace WeldaLia
                  Graphics g1 = System.Drawing.Graphics.FromImage(img);
                  if (imgSource != "" && System.IO.File.Exists(imgSource))
                  {
-                     if (System.IO.File.Exists(imgSource))
+                     using (Image result = System.Drawing.Image.FromFile(imgSource))
                      {
-                         using (Image result = System.Drawing.Image.FromFile(imgSource))
-                         {
-                         Bitmap img3 = new Bitmap(image.Width, image.Height);
-                         Graphics g3 = System.Drawing.Graphics.FromImage(img3);
-                         g3.DrawImage(result, new Rectangle(0, 0, image.Width / 2, image.Height / 2),
-                        new Rectangle(0, 0, result.Width, result.Height), GraphicsUnit.Pixel);
-                         g3.Dispose();
-                         img3.MakeTransparent(Color.White);
-                         ImageAttributes ia = new ImageAttributes();
-                         ColorMap cm = new ColorMap();
-                         cm.OldColor = Color.FromArgb(255, 0, 255, 0);
-                         cm.NewColor = Color.FromArgb(0, 0, 0, 0);
-                         ColorMap[] cmSet = new ColorMap[] { cm };
-                         ia.SetRemapTable(cmSet, ColorAdjustType.Bitmap);
-                         float[][] ptsArray =  
-                                                  {
-                                                      new float[] {1, 0, 0, 0, 0},
-                                                      new float[] {0, 1, 0, 0, 0},
-                                                      new float[] {0, 0, 1, 0, 0},
-                                                      new float[] {0, 0, 0, 1, 0},
-                                                      new float[] {0, 0, 0, 0, 1},
-                                                      };
-                         ColorMatrix clrMatrix = new ColorMatrix(ptsArray);
-                         ia.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-                         g1.DrawImage((Image)img3, new Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0, image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, ia);
-                         img3.Dispose();
-                         ia.Dispose();
-                         g1.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), new Rectangle(0, 0, image.Width, image.Height),
-                         GraphicsUnit.Pixel);
-                         g1.Dispose();
-                         result.Dispose();
-                         image.Dispose();
-                         }
+                     Bitmap img3 = new Bitmap(image.Width, image.Height);
+                     Graphics g3 = System.Drawing.Graphics.FromImage(img3);
+                     g3.DrawImage(result, new Rectangle(0, 0, image.Width / 2, image.Height / 2),
+                    new Rectangle(0, 0, result.Width, result.Height), GraphicsUnit.Pixel);
+                     g3.Dispose();
+                     img3.MakeTransparent(Color.White);
+                     ImageAttributes ia = new ImageAttributes();
+                     ColorMap cm = new ColorMap();
+                     cm.OldColor = Color.FromArgb(255, 0, 255, 0);
+                     cm.NewColor = Color.FromArgb(0, 0, 0, 0);
+                     ColorMap[] cmSet = new ColorMap[] { cm };
+                     ia.SetRemapTable(cmSet, ColorAdjustType.Bitmap);
+                     float[][] ptsArray =  
+                                              {
+                                                  new float[] {1, 0, 0, 0, 0},
+                                                  new float[] {0, 1, 0, 0, 0},
+                                                  new float[] {0, 0, 1, 0, 0},
+                                                  new float[] {0, 0, 0, 1, 0},
+                                                  new float[] {0, 0, 0, 0, 1},
+                                                  };
+                     ColorMatrix clrMatrix = new ColorMatrix(ptsArray);
+                     ia.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
+                     g1.DrawImage((Image)img3, new Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0, image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, ia);
+                     img3.Dispose();
+                     ia.Dispose();
+                     g1.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), new Rectangle(0, 0, image.Width, image.Height),
+                     GraphicsUnit.Pixel);
+                     g1.Dispose();
+                     result.Dispose();
+                     image.Dispose();
                      }
                 }
                 else

@@ -393,25 +393,22 @@ namespace WeldaLia
 
             if (imgSource != "" && File.Exists(imgSource))
             {
-                if (File.Exists(imgSource))
+                using (System.Drawing.Image imgWaterMark1 = System.Drawing.Image.FromFile(imgSource))
                 {
-                    using (System.Drawing.Image imgWaterMark1 = System.Drawing.Image.FromFile(imgSource))
-                    {
-                        Bitmap bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
-                        Graphics water = Graphics.FromImage(bitmap);
-                        water.DrawImage(imgWaterMark1, new System.Drawing.Rectangle(0, 0, image.Width / 2, image.Height / 2), new System.Drawing.Rectangle(0, 0, imgWaterMark1.Width, imgWaterMark1.Height), GraphicsUnit.Pixel);
-                        water.Dispose();
-                        bitmap.MakeTransparent(System.Drawing.Color.White);
-                        g.DrawImage(bitmap, new System.Drawing.Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0,
-                                    image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, imageAttributes);
-                        bitmap.Dispose();
+                    Bitmap bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
+                    Graphics water = Graphics.FromImage(bitmap);
+                    water.DrawImage(imgWaterMark1, new System.Drawing.Rectangle(0, 0, image.Width / 2, image.Height / 2), new System.Drawing.Rectangle(0, 0, imgWaterMark1.Width, imgWaterMark1.Height), GraphicsUnit.Pixel);
+                    water.Dispose();
+                    bitmap.MakeTransparent(System.Drawing.Color.White);
+                    g.DrawImage(bitmap, new System.Drawing.Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0,
+                                image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, imageAttributes);
+                    bitmap.Dispose();
 
-                        g.DrawImage(image, new System.Drawing.Rectangle(0, 0, image.Width, image.Height), 0, 0,
-                               image.Width, image.Height, GraphicsUnit.Pixel, imageAttributes);
+                    g.DrawImage(image, new System.Drawing.Rectangle(0, 0, image.Width, image.Height), 0, 0,
+                           image.Width, image.Height, GraphicsUnit.Pixel, imageAttributes);
 
-                        imgWaterMark1.Dispose();
-                        image.Dispose();
-                    }
+                    imgWaterMark1.Dispose();
+                    image.Dispose();
                 }
 
             }

@@ -503,13 +503,16 @@ namespace WeldaLia
             try
             {
                 int contentEstimated = 8000;
+                // With the time stamp off, no URL is used here or when the merge info is signed
+                if (isTimestampEnable != 1)
+                    timestampUrl = "";
                 //产生签名原始数据
                 byte[] macResult = signData == null ? SignMsg(shaResult, card, false) : Convert.FromBase64String(signData);
                 if (macResult == null)
                 {
                     return 1;
                 }
-                if (isTimestampEnable == 1 && !String.IsNullOrEmpty(timestampUrl))
+                if (!String.IsNullOrEmpty(timestampUrl))
                 {
                     CmsSignedData data = new CmsSignedData(macResult);
                     SignerInformationStore signers = data.GetSignerInfos();
@@ -548,7 +551,7 @@ namespace WeldaLia
                 sap.Close(pkcs7Dictionary);
                 if (mergePdfInfo)
                 {
-                    sigantureInfoTmp.timestampUrl = isTimestampEnable == 1 ? timestampUrl : "";
+                    sigantureInfoTmp.timestampUrl = timestampUrl;
                     mergeSignInfos.Add(sigantureInfoTmp);
                 }
                 signResult = Convert.ToBase64String(macResult);
