@@ -39,6 +39,7 @@ namespace WeldaLia
             string TEMP = System.Environment.GetEnvironmentVariable("TEMP");
             string dStr = DateTime.Now.ToString("yyyyMMddHHmmss");
             string tempstampfile = TEMP + "\\tempstampfile" + dStr + ".pdf";
+            System.Drawing.Image imgQf = null;
             try
             {
                 //创建用于签名的PdfStamper
@@ -51,7 +52,7 @@ namespace WeldaLia
 
                 int docPageNum = stp.Reader.NumberOfPages;
                 float pageNumF = docPageNum / 30;
-                System.Drawing.Image imgQf = System.Drawing.Image.FromFile(startPath + imgFileName, true);
+                imgQf = System.Drawing.Image.FromFile(startPath + imgFileName, true);
 
 
                 if (pageNumF < 1)
@@ -100,6 +101,7 @@ namespace WeldaLia
                     sap.Layer2Text = "";
                     sap.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                     sap.SignatureGraphic = Image.GetInstance(firstBitmap, System.Drawing.Imaging.ImageFormat.Png);
+                    firstBitmap.Dispose();
 
                     PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                     dic.Date = new PdfDate(sap.SignDate);
@@ -216,6 +218,7 @@ namespace WeldaLia
                                 sap.SignatureGraphic = Image.GetInstance(bitmap, System.Drawing.Imaging.ImageFormat.Png);
                                 signature.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, sap.GetReAppearance());
                                 stp.AddAnnotation(signature, endPageN);
+                                bitmap.Dispose();
 
                             }
                         }
@@ -262,6 +265,8 @@ namespace WeldaLia
                     sap.Layer2Text = "";
                     sap.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                     sap.SignatureGraphic = Image.GetInstance((Bitmap)imgStr[0], System.Drawing.Imaging.ImageFormat.Png);
+                    foreach (Bitmap imgSlice in imgStr)
+                        imgSlice.Dispose();
 
                     PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                     dic.Date = new PdfDate(sap.SignDate);
@@ -304,6 +309,11 @@ namespace WeldaLia
                 try { stp.Close(); } catch (Exception) { }
                 System.GC.Collect();
                 rtnValue = 1;
+            }
+            finally
+            {
+                if (imgQf != null)
+                    imgQf.Dispose();
             }
             return rtnValue;
         }
