@@ -362,10 +362,10 @@ namespace WeldaLia
                         break;
                 }
 
-                Brush bush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(50, red, green, blue));
-                g.DrawString(textContent, crFont, bush, ((image.Width - crSize.Width) / 2), image.Height / 2 - crSize.Height / 2, StringFormat.GenericDefault);
+                Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(50, red, green, blue));
+                g.DrawString(textContent, crFont, brush, ((image.Width - crSize.Width) / 2), image.Height / 2 - crSize.Height / 2, StringFormat.GenericDefault);
                 crFont.Dispose();
-                bush.Dispose();
+                brush.Dispose();
             }
 
 
@@ -470,20 +470,20 @@ namespace WeldaLia
                 sap.SetVisibleSignature(rect, pageNo, sap.FieldName);
                 sap.SignDate = System.DateTime.Now;
 
-                sigantureInfoTmp.x = x;
-                sigantureInfoTmp.y = y;
-                sigantureInfoTmp.width = width;
-                sigantureInfoTmp.pageNo = pageNo;
-                sigantureInfoTmp.fieldName = sap.FieldName;
-                sigantureInfoTmp.dateTime = sap.SignDate.ToString();
-                sigantureInfoTmp.signId = signId;
+                signatureInfoTmp.x = x;
+                signatureInfoTmp.y = y;
+                signatureInfoTmp.width = width;
+                signatureInfoTmp.pageNo = pageNo;
+                signatureInfoTmp.fieldName = sap.FieldName;
+                signatureInfoTmp.dateTime = sap.SignDate.ToString();
+                signatureInfoTmp.signId = signId;
 
                 if (mergeSignInfos.Count > 0)
                 {
-                    sigantureInfoTmp.mergeRange = ((SignatureInfo)mergeSignInfos[0]).mergeRange;
+                    signatureInfoTmp.mergeRange = ((SignatureInfo)mergeSignInfos[0]).mergeRange;
                 }
                 else
-                    sigantureInfoTmp.mergeRange = reader.FileLength - 9;
+                    signatureInfoTmp.mergeRange = reader.FileLength - 9;
 
                 System.Drawing.Image imgQf = System.Drawing.Image.FromFile(startPath + imgFileName, true);
 
@@ -501,9 +501,9 @@ namespace WeldaLia
 
                 bp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                 byte[] imgStr = ms.ToArray();
-                Image gif = Image.GetInstance(bp, System.Drawing.Imaging.ImageFormat.Png);
+                Image sealImg = Image.GetInstance(bp, System.Drawing.Imaging.ImageFormat.Png);
                 bp.Dispose();
-                sigantureInfoTmp.imageContent = Convert.ToBase64String(imgStr);
+                signatureInfoTmp.imageContent = Convert.ToBase64String(imgStr);
 
                 sap.SetCrypto(null, chain, null, null);
                 sap.Reason = signId;
@@ -514,7 +514,7 @@ namespace WeldaLia
                 sap.Acro6Layers = true;
                 sap.Layer2Text = "";
                 sap.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
-                sap.SignatureGraphic = gif;
+                sap.SignatureGraphic = sealImg;
 
                 PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                 dic.Date = new PdfDate(sap.SignDate);
@@ -550,7 +550,7 @@ namespace WeldaLia
                 shaResult = sha.Hash;
 
                 HashAlgorithm shaMrg = new SHA1CryptoServiceProvider();
-                sap.mergeRangeInfo = sigantureInfoTmp.mergeRange;
+                sap.mergeRangeInfo = signatureInfoTmp.mergeRange;
                 Stream sMrg = sap.MergeRangeStream;
                 read = 0;
                 byte[] buffMrg = new byte[rdblockSize];
@@ -563,9 +563,9 @@ namespace WeldaLia
                 shaMrg.TransformFinalBlock(buffMrg, 0, 0);
                 System.GC.Collect();
                 byte[] mrgResult = shaMrg.Hash;
-                sigantureInfoTmp.hashContent = Convert.ToBase64String(mrgResult);
+                signatureInfoTmp.hashContent = Convert.ToBase64String(mrgResult);
 
-                sigantureInfoTmp.isSigned = false;
+                signatureInfoTmp.isSigned = false;
                 //签名经过之前是否签名
                 mergePdfInfo = true;
                 imgQf.Dispose();

@@ -30,7 +30,7 @@ namespace WeldaLia
                 imageAttributes.SetColorMatrix(colorMatrix, System.Drawing.Imaging.ColorMatrixFlag.Default, System.Drawing.Imaging.ColorAdjustType.Bitmap);
 
                 PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                PelvivelTextSharp.text.pdf.PdfIndirectReference vDate = writer.PdfIndirectReference;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference sigRef = writer.PdfIndirectReference;
 
                 #region 处理要签章页面的重复数据
 
@@ -82,7 +82,7 @@ namespace WeldaLia
                         PelvivelTextSharp.text.pdf.PdfFormField tempSignature = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                         tempSignature.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         tempSignature.FieldName = sap.FieldName + "_QF_" + i;
-                        tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, vDate);
+                        tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                         tempSignature.Page = onePageNum;
                         PelvivelTextSharp.text.Rectangle rectTempSign = new PelvivelTextSharp.text.Rectangle(imgX, y - width, imgX + width, y);
                         rectTempSign.Normalize();
@@ -251,7 +251,7 @@ namespace WeldaLia
                                 PelvivelTextSharp.text.pdf.PdfFormField tempSignature = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                                 tempSignature.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                                 tempSignature.FieldName = sap.FieldName + "_QF_" + k;
-                                tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, vDate);
+                                tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                                 tempSignature.Page = onePageNum;
                                 PelvivelTextSharp.text.Rectangle rectTempSign = new PelvivelTextSharp.text.Rectangle(imgXTemp, y - width, imgXTemp + width, y);
                                 rectTempSign.Normalize();
@@ -301,7 +301,7 @@ namespace WeldaLia
                                     PelvivelTextSharp.text.pdf.PdfFormField tempSignature = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                                     tempSignature.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                                     tempSignature.FieldName = sap.FieldName + "_QF_" + onePageNum;
-                                    tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, vDate);
+                                    tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                                     tempSignature.Page = onePageNum;
                                     PelvivelTextSharp.text.Rectangle rectTempSign = new PelvivelTextSharp.text.Rectangle(imgXTemp, y - width, imgXTemp + width, y);
                                     rectTempSign.Normalize();
@@ -339,7 +339,7 @@ namespace WeldaLia
                                     PelvivelTextSharp.text.pdf.PdfFormField tempSignature = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                                     tempSignature.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                                     tempSignature.FieldName = sap.FieldName + "_QF_" + onePageNum;
-                                    tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, vDate);
+                                    tempSignature.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                                     tempSignature.Page = onePageNum;
                                     PelvivelTextSharp.text.Rectangle rectTempSign = new PelvivelTextSharp.text.Rectangle(imgXTemp, y - width, imgXTemp + width, y);
                                     rectTempSign.Normalize();

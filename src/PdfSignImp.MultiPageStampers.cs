@@ -109,7 +109,7 @@ namespace WeldaLia
 
                  PelvivelTextSharp.text.pdf.PdfFormField field;
                 PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                PelvivelTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference sigRef = writer.PdfIndirectReference;
                 int totalpageCount = stp.Reader.NumberOfPages;
                 for (int i = 1; i < coordinates.Length; i++)
                 {
@@ -120,7 +120,7 @@ namespace WeldaLia
                         field = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                         field.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         field.FieldName = sap.FieldName + "_QF_" + i;
-                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, piv);
+                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                         field.Page = pageIndex;
                         rect = new PelvivelTextSharp.text.Rectangle(x, y - width, x + width, y);
                             field.SetWidget(rect, null);
@@ -265,7 +265,7 @@ namespace WeldaLia
 
                 PelvivelTextSharp.text.pdf.PdfFormField field;
                 PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                PelvivelTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference sigRef = writer.PdfIndirectReference;
                 int tempPage;
                 for (int i = 1; i < pagesarr.Length; i++)
                 {
@@ -284,7 +284,7 @@ namespace WeldaLia
                         field = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                         field.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         field.FieldName = sap.FieldName + "_QF_" + tempPage;
-                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, piv);
+                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                         field.Page = tempPage;
                         if (!sap.IsInvisible())
                         {
@@ -439,7 +439,7 @@ namespace WeldaLia
 
                 PelvivelTextSharp.text.pdf.PdfFormField field;
                 PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
-                PelvivelTextSharp.text.pdf.PdfIndirectReference piv = writer.PdfIndirectReference;
+                PelvivelTextSharp.text.pdf.PdfIndirectReference sigRef = writer.PdfIndirectReference;
                 int tempPage;
                 for (int i = 1; i < pagesarr.Length; i++)
                 {
@@ -458,7 +458,7 @@ namespace WeldaLia
                         field = PelvivelTextSharp.text.pdf.PdfFormField.CreateSignature(writer);
                         field.Flags = PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_PRINT | PelvivelTextSharp.text.pdf.PdfAnnotation.FLAGS_LOCKED;
                         field.FieldName = sap.FieldName + "_QF_" + tempPage;
-                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, piv);
+                        field.Put(PelvivelTextSharp.text.pdf.PdfName.V, sigRef);
                         field.Page = tempPage;
                         if (!sap.IsInvisible())
                         {

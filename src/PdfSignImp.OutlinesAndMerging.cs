@@ -98,7 +98,7 @@ namespace WeldaLia
                 if (bookMarkName.Equals(title))
                 {
                     bookMarks.RemoveAt(i);
-                    bookMarkDeleted = true;
+                    bookMarkFound = true;
                     break;
                 }
                 ArrayList kids = (ArrayList)bookMark["Kids"];
@@ -140,9 +140,8 @@ namespace WeldaLia
                         kids.Add(retBookMark);
                         bookMark.Add("Kids", kids);
                     }
-                    // bookMarkDeleted acts as a found flag for the add methods too; the callers
-                    // reset it and map it to 0 or -3.
-                    bookMarkDeleted = true;
+                    // The callers reset bookMarkFound and map it to 0 or -3.
+                    bookMarkFound = true;
                     break;
                 }
                 ArrayList kids1 = (ArrayList)bookMark["Kids"];
@@ -168,7 +167,7 @@ namespace WeldaLia
                     // The new bookmark is inserted as a sibling right after the match, at the same
                     // level.
                     bookMarks.Insert(i+1, retBookMark);
-                    bookMarkDeleted = true;
+                    bookMarkFound = true;
                     break;
                 }
                 ArrayList kids = (ArrayList)bookMark["Kids"];
@@ -185,7 +184,7 @@ namespace WeldaLia
             PdfReader reader = null;
             PelvivelTextSharp.text.Document document = null;
             PdfWriter writer = null;
-            this.bookMarkDeleted = false;
+            this.bookMarkFound = false;
             try
             {
                 byte[] bytesPassword = System.Text.Encoding.Default.GetBytes(password);
@@ -218,7 +217,7 @@ namespace WeldaLia
                 AddChildBookMark(bookMarks, title, name, pageNo, pageIndex);
 
                 writer.Outlines = bookMarks;
-                if (this.bookMarkDeleted)
+                if (this.bookMarkFound)
                 {
                     exitCode = 0;
                 }
@@ -249,7 +248,7 @@ namespace WeldaLia
             PdfReader reader = null;
             PelvivelTextSharp.text.Document document = null;
             PdfWriter writer = null;
-            this.bookMarkDeleted = false;
+            this.bookMarkFound = false;
             try
             {
                 byte[] bytesPassword = System.Text.Encoding.Default.GetBytes(password);
@@ -286,11 +285,11 @@ namespace WeldaLia
                     retBookMark.Add("Action", "GoTo");
                     retBookMark.Add("Page", pageNo + " XYZ null " + pageIndex + " 1");
                     bookMarks.Add(retBookMark);
-                    this.bookMarkDeleted = true;
+                    this.bookMarkFound = true;
                 }
                 writer.Outlines = bookMarks;
 
-                if (this.bookMarkDeleted)
+                if (this.bookMarkFound)
                 {
                     exitCode = 0;
                 }
@@ -564,19 +563,19 @@ namespace WeldaLia
                 string tempPath = Environment.GetEnvironmentVariable("TEMP");
                 DirectoryInfo dir = new DirectoryInfo(tempPath);
                 string dirpath = dir.FullName;
-                string tempIndent = dirpath + "\\tempstampfile.pdf";
+                string tempStampFile = dirpath + "\\tempstampfile.pdf";
                 string tempPdf = dirpath + "\\tempPdf.pdf";
 
 
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(mergeInfo);
-                XmlNodeList SignIndentList = doc.SelectNodes("/SignaturePdf/signature");
-                for (int q = 0; q < SignIndentList.Count; q++)
+                XmlNodeList signatureNodes = doc.SelectNodes("/SignaturePdf/signature");
+                for (int q = 0; q < signatureNodes.Count; q++)
                 {
                     // With several signature nodes, each pass reads the previous pass's output and
                     // writes a new file; only the last pass writes to resulFilePath, and a single
                     // node writes there directly.
-                    if(q>0&&q<SignIndentList.Count-1)
+                    if(q>0&&q<signatureNodes.Count-1)
                     {
                         setReader(tempPdf,password);
                         // Appending the loop index gives each intermediate pass its own file, for
@@ -585,14 +584,14 @@ namespace WeldaLia
                         tempPdf = tempPdf +q;
                         setFileStream(tempPdf);
                     }
-                    else if(q>0&&q==SignIndentList.Count-1)
+                    else if(q>0&&q==signatureNodes.Count-1)
                     {
                         setReader(tempPdf,password);
                         setFileStream(resulFilePath);
                     }
                     else
                     {
-                        if (SignIndentList.Count>1)
+                        if (signatureNodes.Count>1)
                         {
                             setFileStream(tempPdf);
                         }
@@ -601,33 +600,33 @@ namespace WeldaLia
                             setFileStream(resulFilePath);
                         }
                     }
-                    XmlNode Indent = SignIndentList.Item(q);
+                    XmlNode signatureNode = signatureNodes.Item(q);
                     // The true append flag adds an incremental update, so signatures merged in
                     // earlier passes stay byte-for-byte intact and keep verifying.
-                    stp = PdfStamper.CreateSignature(reader, fsPdf, '\0', tempIndent, true);
+                    stp = PdfStamper.CreateSignature(reader, fsPdf, '\0', tempStampFile, true);
                     sap = stp.SignatureAppearance;
-                    X509Certificate2 userCert = new X509Certificate2(Convert.FromBase64String(Indent.SelectSingleNode("signCert").InnerText));
+                    X509Certificate2 userCert = new X509Certificate2(Convert.FromBase64String(signatureNode.SelectSingleNode("signCert").InnerText));
                     cp = new Org.BouncyCastle.X509.X509CertificateParser();
                     this.chain = new Org.BouncyCastle.X509.X509Certificate[1] { this.cp.ReadCertificate(userCert.RawData) };
 
-                    XmlNode rect = Indent.SelectSingleNode("rect");
+                    XmlNode rect = signatureNode.SelectSingleNode("rect");
                     int rect_x = int.Parse(rect.SelectSingleNode("x").InnerText);
                     int rect_y = int.Parse(rect.SelectSingleNode("y").InnerText);
                     int rect_width = int.Parse(rect.SelectSingleNode("width").InnerText);
 
-                    int page = int.Parse(Indent.SelectSingleNode("pageNo").InnerText);
+                    int page = int.Parse(signatureNode.SelectSingleNode("pageNo").InnerText);
 
                     // The field is a square of side width whose top-left corner is (x, y); for
                     // x=100, y=300, width=80 the rectangle spans (100,220) to (180,300).
                     PelvivelTextSharp.text.Rectangle rect2 = new PelvivelTextSharp.text.Rectangle(rect_x, rect_y - rect_width, rect_x + rect_width, rect_y);   //定义签名域位置
 
-                    DateTime dtSign = DateTime.Parse(Indent.SelectSingleNode("dateTime").InnerText); //获取签名时间 写入签名图片
-                    string strSignUserName = Indent.SelectSingleNode("signId").InnerText;//获取使用人 签名图片
+                    DateTime dtSign = DateTime.Parse(signatureNode.SelectSingleNode("dateTime").InnerText); //获取签名时间 写入签名图片
+                    string strSignUserName = signatureNode.SelectSingleNode("signId").InnerText;//获取使用人 签名图片
 
-                    int signRange =int.Parse(Indent.SelectSingleNode("mergeRange").InnerText);
+                    int signRange =int.Parse(signatureNode.SelectSingleNode("mergeRange").InnerText);
 
 
-                    MemoryStream ms = new MemoryStream(Convert.FromBase64String(Indent.SelectSingleNode("imageContent").InnerText));
+                    MemoryStream ms = new MemoryStream(Convert.FromBase64String(signatureNode.SelectSingleNode("imageContent").InnerText));
                     Bitmap temp = new Bitmap(ms);
                     PelvivelTextSharp.text.Image tempImg = PelvivelTextSharp.text.Image.GetInstance(temp, System.Drawing.Imaging.ImageFormat.Png);
                     temp.Dispose();
@@ -666,8 +665,8 @@ namespace WeldaLia
 
                     //填充到签名域
                     byte[] paddedSig = new byte[contentEstimated];
-                    byte[] indentSign = Convert.FromBase64String(Indent.SelectSingleNode("signContent").InnerText);
-                    System.Array.Copy(indentSign, 0, paddedSig, 0, indentSign.Length);
+                    byte[] signContent = Convert.FromBase64String(signatureNode.SelectSingleNode("signContent").InnerText);
+                    System.Array.Copy(signContent, 0, paddedSig, 0, signContent.Length);
 
                     PdfDictionary dic2 = new PdfDictionary();
                     dic2.Put(PdfName.CONTENTS, new PdfString(paddedSig).SetHexWriting(true));

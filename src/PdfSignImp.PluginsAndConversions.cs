@@ -38,16 +38,16 @@ namespace WeldaLia
 
         public string getMergeHashContent()
         {
-            return sigantureInfoTmp.hashContent;
+            return signatureInfoTmp.hashContent;
         }
 
         public int addMergeSignData(string signData)
         {
-            if (sigantureInfoTmp == null)
+            if (signatureInfoTmp == null)
             {
                 return 1;
             }
-            sigantureInfoTmp.signContent = signData;
+            signatureInfoTmp.signContent = signData;
             return 0;
         }
 

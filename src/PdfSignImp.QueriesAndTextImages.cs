@@ -259,28 +259,28 @@ namespace WeldaLia
                     }
                     if (names.Contains(name))
                     {
-                        bool isCsp = false;
+                        bool isInvalid = false;
                         if (verifySeal)
                         {
                             // With verifySeal set, the signature must carry a ContactInfo string;
                             // a missing entry reads as empty and fails the check.
                             PdfDictionary pdfDict = af.GetSignatureDictionary(name);
                             string ContactInfo = Convert.ToString(pdfDict.GetAsString(PdfName.CONTACTINFO));
-                            isCsp = !validSealInfo(ContactInfo);
+                            isInvalid = !validSealInfo(ContactInfo);
                         }
 
                         PdfPKCS7 pkcs7 = af.VerifySignature(name); //验证签署的名称
                         // A seal that fails the ContactInfo check skips cryptographic
                         // verification, because it is already reported as invalid.
-                        if (!isCsp)
+                        if (!isInvalid)
                         {
                             //是否覆盖整个文档
                             bool verifyResult = af.SignatureCoversWholeDocument(name);
                             //完整性校验
-                            isCsp = !pkcs7.Verify();
-                            if (!isCsp && !verifyResult)
+                            isInvalid = !pkcs7.Verify();
+                            if (!isInvalid && !verifyResult)
                             {
-                                isCsp = true;
+                                isInvalid = true;
                             }
                         }
                         //签名时间
@@ -295,16 +295,16 @@ namespace WeldaLia
                         // otherwise end up in the returned string.
                         signerName = signerName.TrimEnd('\0');
                         String reason = pkcs7.Reason;
-                        byte[] pGun = cert.GetEncoded();
+                        byte[] certBytes = cert.GetEncoded();
 
                         //写到硬盘文件
-                        File.WriteAllBytes(certPath, pGun);
+                        File.WriteAllBytes(certPath, certBytes);
 
 
 
 
                         // Semicolons inside the CN or Reason would break the field split.
-                        result = result + string.Format("{0};{1};{2};{3}", signerName, signTime.ToString("yyyy-MM-dd HH:mm:ss"), reason, isCsp ? "0" : "1");
+                        result = result + string.Format("{0};{1};{2};{3}", signerName, signTime.ToString("yyyy-MM-dd HH:mm:ss"), reason, isInvalid ? "0" : "1");
                         break;
                     }
                 }
@@ -860,12 +860,12 @@ namespace WeldaLia
                                 PdfDictionary pdfDict = af.GetSignatureDictionary(name2);
                                 string ContactInfo = Convert.ToString(pdfDict.GetAsString(PdfName.CONTACTINFO));
                                 //签名域所在页码
-                                float ct2 = af.GetFieldPositions(name)[0];
+                                float fieldPage = af.GetFieldPositions(name)[0];
                                 if (isForType)
                                 {
                                     if (ContactInfo.Equals(sealType))
                                     {
-                                        if (list.Contains("0") || list.Contains(ct2.ToString()))
+                                        if (list.Contains("0") || list.Contains(fieldPage.ToString()))
                                         {
                                             r++;
                                         }
@@ -873,7 +873,7 @@ namespace WeldaLia
                                 }
                                 else
                                 {
-                                    if (list.Contains("0") || list.Contains(ct2.ToString()))
+                                    if (list.Contains("0") || list.Contains(fieldPage.ToString()))
                                     {
                                         r++;
                                     }

@@ -64,46 +64,46 @@ namespace WeldaLia
                 sap.SetVisibleSignature(signRect, pageNo, sap.FieldName);
                 sap.SignDate = DateTime.Now;
 
-                sigantureInfoTmp.x = x;
-                sigantureInfoTmp.y = y;
-                sigantureInfoTmp.width = width;
-                sigantureInfoTmp.pageNo = pageNo;
-                sigantureInfoTmp.fieldName = sap.FieldName;
-                sigantureInfoTmp.dateTime = sap.SignDate.ToString();
-                sigantureInfoTmp.signId = signId;
+                signatureInfoTmp.x = x;
+                signatureInfoTmp.y = y;
+                signatureInfoTmp.width = width;
+                signatureInfoTmp.pageNo = pageNo;
+                signatureInfoTmp.fieldName = sap.FieldName;
+                signatureInfoTmp.dateTime = sap.SignDate.ToString();
+                signatureInfoTmp.signId = signId;
                 if (mergeSignInfos.Count > 0)
                 {
-                    sigantureInfoTmp.mergeRange = ((SignatureInfo)mergeSignInfos[0]).mergeRange;
+                    signatureInfoTmp.mergeRange = ((SignatureInfo)mergeSignInfos[0]).mergeRange;
                 }
                 else
                 {
-                    sigantureInfoTmp.mergeRange = reader.FileLength - 9;
+                    signatureInfoTmp.mergeRange = reader.FileLength - 9;
                 }
 
 	            //获得图片信息，生成iText用的图片bitmap Image数据
                 bitmapImg = System.Drawing.Image.FromFile(startPath + imgFileName, true);
 
-                System.Drawing.Bitmap bitmapImgTime=opacityImg(bitmapImg, textContent, red, green, blue);
+                System.Drawing.Bitmap bitmapImgText=opacityImg(bitmapImg, textContent, red, green, blue);
 
-                MemoryStream msTime = new MemoryStream();
+                MemoryStream msText = new MemoryStream();
                 if (rotation == 90)
                 {
-                    bitmapImgTime.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                    bitmapImgText.RotateFlip(RotateFlipType.Rotate270FlipNone);
                 }
                 else if (rotation == 180)
                 {
-                    bitmapImgTime.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                    bitmapImgText.RotateFlip(RotateFlipType.Rotate180FlipNone);
                 }
                 else if (rotation == 270)
                 {
-                    bitmapImgTime.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                    bitmapImgText.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 }
 
-                bitmapImgTime.Save(msTime, ImageFormat.Png);
-                byte[] timeMsBuf = msTime.ToArray();
-                PelvivelTextSharp.text.Image timeImg = PelvivelTextSharp.text.Image.GetInstance(bitmapImgTime, ImageFormat.Png);
-                bitmapImgTime.Dispose();
-                sigantureInfoTmp.imageContent = Convert.ToBase64String(timeMsBuf);
+                bitmapImgText.Save(msText, ImageFormat.Png);
+                byte[] textMsBuf = msText.ToArray();
+                PelvivelTextSharp.text.Image textImg = PelvivelTextSharp.text.Image.GetInstance(bitmapImgText, ImageFormat.Png);
+                bitmapImgText.Dispose();
+                signatureInfoTmp.imageContent = Convert.ToBase64String(textMsBuf);
 
                 sap.SetCrypto(null, chain, null, null);
                 sap.Reason =signId; //сохранение в документе id печати
@@ -120,7 +120,7 @@ namespace WeldaLia
                 sap.Acro6Layers = true;
                 sap.Layer2Text = "";
                 sap.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
-                sap.SignatureGraphic = timeImg;
+                sap.SignatureGraphic = textImg;
 
                 PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
 
@@ -165,7 +165,7 @@ namespace WeldaLia
 
                 // 生成文件头摘要
                 HashAlgorithm shaMerge = new SHA1CryptoServiceProvider();
-                sap.mergeRangeInfo = sigantureInfoTmp.mergeRange;
+                sap.mergeRangeInfo = signatureInfoTmp.mergeRange;
                 Stream sMerge = sap.MergeRangeStream;
                 read = 0;
                 byte[] buffMerge = new byte[BuffSize];
@@ -178,8 +178,8 @@ namespace WeldaLia
                 shaMerge.TransformFinalBlock(buffMerge, 0, 0);
                 GC.Collect();
                 byte[] mergeSha = shaMerge.Hash;
-                sigantureInfoTmp.hashContent = Convert.ToBase64String(mergeSha);
-                sigantureInfoTmp.isSigned = false;
+                signatureInfoTmp.hashContent = Convert.ToBase64String(mergeSha);
+                signatureInfoTmp.isSigned = false;
 
                 // 生成过印章，则设置需要合并旧的印章
                 mergePdfInfo = true;
@@ -249,20 +249,20 @@ namespace WeldaLia
                 sap.SetVisibleSignature(signRect, pageNo, sap.FieldName);
                 sap.SignDate = DateTime.Now;
 
-                sigantureInfoTmp.x = x;
-                sigantureInfoTmp.y = y;
-                sigantureInfoTmp.width = width;
-                sigantureInfoTmp.pageNo = pageNo;
-                sigantureInfoTmp.fieldName = sap.FieldName;
-                sigantureInfoTmp.dateTime = sap.SignDate.ToString();
-                sigantureInfoTmp.signId = signId;
+                signatureInfoTmp.x = x;
+                signatureInfoTmp.y = y;
+                signatureInfoTmp.width = width;
+                signatureInfoTmp.pageNo = pageNo;
+                signatureInfoTmp.fieldName = sap.FieldName;
+                signatureInfoTmp.dateTime = sap.SignDate.ToString();
+                signatureInfoTmp.signId = signId;
                 if (mergeSignInfos.Count > 0)
                 {
-                    sigantureInfoTmp.mergeRange = ((SignatureInfo)mergeSignInfos[0]).mergeRange;
+                    signatureInfoTmp.mergeRange = ((SignatureInfo)mergeSignInfos[0]).mergeRange;
                 }
                 else
                 {
-                    sigantureInfoTmp.mergeRange = reader.FileLength - 9;
+                    signatureInfoTmp.mergeRange = reader.FileLength - 9;
                 }
 
                 //获得图片信息，生成iText用的图片bitmap Image数据
@@ -288,7 +288,7 @@ namespace WeldaLia
                 byte[] sealMsBuf = msSeal.ToArray();
                 PelvivelTextSharp.text.Image sealImg = PelvivelTextSharp.text.Image.GetInstance(bitmapImgSeal, ImageFormat.Png);
                 bitmapImgSeal.Dispose();
-                sigantureInfoTmp.imageContent = Convert.ToBase64String(sealMsBuf);
+                signatureInfoTmp.imageContent = Convert.ToBase64String(sealMsBuf);
 
                 sap.SetCrypto(null, chain, null, null);
                 sap.Reason = signId;
@@ -350,7 +350,7 @@ namespace WeldaLia
 
                 // 生成文件头摘要
                 HashAlgorithm shaMerge = new SHA1CryptoServiceProvider();
-                sap.mergeRangeInfo = sigantureInfoTmp.mergeRange;
+                sap.mergeRangeInfo = signatureInfoTmp.mergeRange;
                 Stream sMerge = sap.MergeRangeStream;
                 read = 0;
                 byte[] buffMerge = new byte[BuffSize];
@@ -363,8 +363,8 @@ namespace WeldaLia
                 shaMerge.TransformFinalBlock(buffMerge, 0, 0);
                 GC.Collect();
                 byte[] mergeSha = shaMerge.Hash;
-                sigantureInfoTmp.hashContent = Convert.ToBase64String(mergeSha);
-                sigantureInfoTmp.isSigned = false;
+                signatureInfoTmp.hashContent = Convert.ToBase64String(mergeSha);
+                signatureInfoTmp.isSigned = false;
 
                 // 生成过印章，则设置需要合并旧的印章
                 mergePdfInfo = true;
@@ -436,8 +436,8 @@ namespace WeldaLia
         	int iResult = 0;
         	byte[] cb=Convert.FromBase64String(certContent);
             card=new X509Certificate2(cb);
-            sigantureInfoTmp = new SignatureInfo();
-        	sigantureInfoTmp.signCert = certContent;
+            signatureInfoTmp = new SignatureInfo();
+        	signatureInfoTmp.signCert = certContent;
         	
         	if (card == null)
          	{
@@ -551,8 +551,8 @@ namespace WeldaLia
                 sap.Close(pkcs7Dictionary);
                 if (mergePdfInfo)
                 {
-                    sigantureInfoTmp.timestampUrl = timestampUrl;
-                    mergeSignInfos.Add(sigantureInfoTmp);
+                    signatureInfoTmp.timestampUrl = timestampUrl;
+                    mergeSignInfos.Add(signatureInfoTmp);
                 }
                 signResult = Convert.ToBase64String(macResult);
             }
@@ -789,7 +789,7 @@ namespace WeldaLia
             Document doc = null;
             PdfWriter writer = null;
 
-            bookMarkDeleted = false;
+            bookMarkFound = false;
             try
             {
                 byte[] strPassword = System.Text.Encoding.Default.GetBytes(password);
@@ -813,7 +813,7 @@ namespace WeldaLia
 
                 DeleteBookMark(kids, title);
                 writer.Outlines = kids;
-                if (bookMarkDeleted)
+                if (bookMarkFound)
                 {
                     iResult = 0;
                 }

@@ -28,14 +28,14 @@ namespace WeldaLia
         FileStream fsPdf = null;//out
 
         PdfStamper stp = null;
-        bool bookMarkDeleted = false;
+        bool bookMarkFound = false;
         PdfSignatureAppearance sap;
         Org.BouncyCastle.X509.X509CertificateParser cp;
         Org.BouncyCastle.X509.X509Certificate[] chain;
         byte[] shaResult;
         bool mergePdfInfo = false;
 
-        SignatureInfo sigantureInfoTmp = null;
+        SignatureInfo signatureInfoTmp = null;
 
         bool firstSign = true;
 
