@@ -60,7 +60,7 @@ namespace WeldaLia
                     for (int pn = 2; pn <= docPageNum; pn++)
                     {
                         Rectangle tmpRect = stp.Reader.GetPageSize(pn);
-                        float xx = (float)tmpRect.Right - width / docPageNum - 2;
+                        float xx = tmpRect.Right - width / docPageNum - 2;
                         Bitmap bitmap = new Bitmap(imgQf.Width / docPageNum, imgQf.Height);
                         Graphics g = Graphics.FromImage(bitmap);
                         g.DrawImage(imgQf, new System.Drawing.Rectangle(0, 0, imgQf.Width / docPageNum, imgQf.Height), new System.Drawing.Rectangle(imgQf.Width / docPageNum * (pn - 1), 0, imgQf.Width / docPageNum, imgQf.Height), GraphicsUnit.Pixel);
@@ -86,7 +86,7 @@ namespace WeldaLia
 
                     //画第一页的签名
                     Rectangle firstpageRect = stp.Reader.GetPageSize(1);
-                    float firstpageX = (float)firstpageRect.Right - width / docPageNum - 2;
+                    float firstpageX = firstpageRect.Right - width / docPageNum - 2;
                     Bitmap firstBitmap = new Bitmap(imgQf.Width / docPageNum, imgQf.Height);
                     Graphics firstGraphics = Graphics.FromImage(firstBitmap);
                     firstGraphics.DrawImage(imgQf, new System.Drawing.Rectangle(0, 0, imgQf.Width / docPageNum, imgQf.Height), new System.Drawing.Rectangle(0, 0, imgQf.Width / docPageNum, imgQf.Height), GraphicsUnit.Pixel);
@@ -105,7 +105,7 @@ namespace WeldaLia
 
                     PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                     dic.Date = new PdfDate(sap.SignDate);
-                    dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN"); ;
+                    dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                     if (sap.Reason != null)
                         dic.Reason = sap.Reason;
                     if (sap.Location != null)
@@ -124,11 +124,9 @@ namespace WeldaLia
                     int read = 0;
                     int rdblockSize = 204800;
                     byte[] buff = new byte[rdblockSize];
-                    int i = 0;
                     while ((read = s.Read(buff, 0, rdblockSize)) > 0)
                     {
                         sha.TransformBlock(buff, 0, read, buff, 0);
-                        i++;
                     }
 
                     sha.TransformFinalBlock(buff, 0, 0);
@@ -140,7 +138,7 @@ namespace WeldaLia
                 else
                 {
                     int pageNums = (int)pageNumF + 1;
-                    int pagePerImg = (int)docPageNum / pageNums;
+                    int pagePerImg = docPageNum / pageNums;
                     if (docPageNum - pagePerImg * pageNumF > 30)
                         pageNums++;
 
@@ -159,7 +157,7 @@ namespace WeldaLia
                             {
                                 Rectangle tmpRect = stp.Reader.GetPageSize(pn);
                                 int xWidth = imgQf.Width / pagePerImg;
-                                float xx = (float)tmpRect.Right - width / pagePerImg - 2;
+                                float xx = tmpRect.Right - width / pagePerImg - 2;
                                 bitmap = new Bitmap(xWidth, imgQf.Height);
                                 g = Graphics.FromImage(bitmap);
                                 g.DrawImage(imgQf, new System.Drawing.Rectangle(0, 0, xWidth, imgQf.Height), new System.Drawing.Rectangle(xWidth * (pn - 1), 0, xWidth, imgQf.Height), GraphicsUnit.Pixel);
@@ -196,7 +194,7 @@ namespace WeldaLia
                                 int endPageN = pagenumStart + pn;
                                 int xWidth = imgQf.Width / endPageNum;
                                 Rectangle tmpRect = stp.Reader.GetPageSize(endPageN);
-                                float xx = (float)tmpRect.Right - width / endPageNum - 2;
+                                float xx = tmpRect.Right - width / endPageNum - 2;
                                 bitmap = new Bitmap(xWidth, imgQf.Height);
                                 g = Graphics.FromImage(bitmap);
                                 g.DrawImage(imgQf, new System.Drawing.Rectangle(0, 0, xWidth, imgQf.Height), new System.Drawing.Rectangle(xWidth * (pn - 1), 0, xWidth, imgQf.Height), GraphicsUnit.Pixel);
@@ -231,7 +229,7 @@ namespace WeldaLia
                                 int tmpPN = startPageN + pn;
 
                                 Rectangle tmpRect = stp.Reader.GetPageSize(tmpPN);
-                                float xx = (float)tmpRect.Right - width / pagePerImg - 2;
+                                float xx = tmpRect.Right - width / pagePerImg - 2;
 
                                 PdfFormField signature = PdfFormField.CreateSignature(writer);
                                 signature.Flags = PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED;
@@ -255,7 +253,7 @@ namespace WeldaLia
 
                     //画第一页的签名
                     Rectangle firstpageRect = stp.Reader.GetPageSize(1);
-                    float firstpageX = (float)firstpageRect.Right - width / pagePerImg - 2;
+                    float firstpageX = firstpageRect.Right - width / pagePerImg - 2;
                     Rectangle rect1 = new Rectangle(firstpageX, y - width, firstpageX + width / 2, y);
                     sap.SetVisibleSignature(rect1, 1, null);
                     sap.SignDate = System.DateTime.Now;
@@ -270,7 +268,7 @@ namespace WeldaLia
 
                     PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                     dic.Date = new PdfDate(sap.SignDate);
-                    dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN"); ;
+                    dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                     if (sap.Reason != null)
                         dic.Reason = sap.Reason;
                     if (sap.Location != null)
@@ -290,11 +288,9 @@ namespace WeldaLia
                     int read = 0;
                     int rdblockSize = 204800;
                     byte[] buff = new byte[rdblockSize];
-                    int blockNo = 0;
                     while ((read = s.Read(buff, 0, rdblockSize)) > 0)
                     {
                         sha.TransformBlock(buff, 0, read, buff, 0);
-                        blockNo++;
                     }
 
                     sha.TransformFinalBlock(buff, 0, 0);
@@ -518,7 +514,7 @@ namespace WeldaLia
 
                 PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
                 dic.Date = new PdfDate(sap.SignDate);
-                dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN"); ;
+                dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -539,11 +535,9 @@ namespace WeldaLia
                 int read = 0;
                 int rdblockSize = 10240000;
                 byte[] buff = new byte[rdblockSize];
-                int i = 0;
                 while ((read = s.Read(buff, 0, rdblockSize)) > 0)
                 {
                     sha.TransformBlock(buff, 0, read, buff, 0);
-                    i++;
                 }
                 sha.TransformFinalBlock(buff, 0, 0);
                 System.GC.Collect();
@@ -554,11 +548,9 @@ namespace WeldaLia
                 Stream sMrg = sap.MergeRangeStream;
                 read = 0;
                 byte[] buffMrg = new byte[rdblockSize];
-                i = 0;
                 while ((read = sMrg.Read(buffMrg, 0, rdblockSize)) > 0)
                 {
                     shaMrg.TransformBlock(buffMrg, 0, read, buffMrg, 0);
-                    i++;
                 }
                 shaMrg.TransformFinalBlock(buffMrg, 0, 0);
                 System.GC.Collect();

@@ -11,7 +11,7 @@ namespace WeldaLia
         int setQFPdfStamperForPages(String startPath, String imgFileName, int pageNo, int x, int y, int width, String signId, String[] pageNums, int sealType)
         {
             int resultFlag = 0;
-            float fixWidth = Convert.ToSingle(3);
+            float fixWidth = 3;
 
             System.Collections.ArrayList pageList = new System.Collections.ArrayList();
             int onePageNum = 0;

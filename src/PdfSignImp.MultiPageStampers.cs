@@ -78,7 +78,7 @@ namespace WeldaLia
                                                   };
                      ColorMatrix clrMatrix = new ColorMatrix(ptsArray);
                      ia.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-                     g1.DrawImage((Image)img3, new Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0, image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, ia);
+                     g1.DrawImage(img3, new Rectangle(image.Height / 4, image.Height / 4, image.Height / 2, image.Height / 2), 0, 0, image.Height / 2, image.Height / 2, GraphicsUnit.Pixel, ia);
                      img3.Dispose();
                      ia.Dispose();
                      g1.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), new Rectangle(0, 0, image.Width, image.Height),
@@ -95,9 +95,6 @@ namespace WeldaLia
                     image.Dispose();
                 }
                      PelvivelTextSharp.text.Image img5;
-                     System.IO.MemoryStream memimg = new System.IO.MemoryStream();
-                     img.Save(memimg, ImageFormat.Png);
-                     memimg.GetBuffer();
                      img5 = PelvivelTextSharp.text.Image.GetInstance(img, ImageFormat.Png);
                      img.Dispose();
                  sap.SetCrypto(null, chain, null, null);
@@ -110,7 +107,6 @@ namespace WeldaLia
                  PelvivelTextSharp.text.pdf.PdfFormField field;
                 PelvivelTextSharp.text.pdf.PdfWriter writer = stp.Writer;
                 PelvivelTextSharp.text.pdf.PdfIndirectReference sigRef = writer.PdfIndirectReference;
-                int totalpageCount = stp.Reader.NumberOfPages;
                 for (int i = 1; i < coordinates.Length; i++)
                 {
                      tempCoordinate = (coordinates[i]).Split(',');
@@ -130,7 +126,7 @@ namespace WeldaLia
 
                 PelvivelTextSharp.text.pdf.PdfSignature dic = new PelvivelTextSharp.text.pdf.PdfSignature(PelvivelTextSharp.text.pdf.PdfName.ADOBE_PPKMS, PelvivelTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
                 dic.Date = new PelvivelTextSharp.text.pdf.PdfDate(sap.SignDate);
-                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -145,11 +141,9 @@ namespace WeldaLia
                 int read = 0;
                 int bufferSize = 1024000;
                 byte[] buff = new byte[bufferSize];
-                int buffCount = 0;
                 while ((read = s.Read(buff, 0, bufferSize)) > 0)
                 {
                     sha1.TransformBlock(buff, 0, read, buff, 0);
-                    buffCount++;
                 }
                 sha1.TransformFinalBlock(buff, 0, 0);
                 GC.Collect();
@@ -218,9 +212,9 @@ namespace WeldaLia
                     pagesarr = mutiPages.Split(',');
                     for (int i = 0; i < pagesarr.Length; i++)
                     {
-                        if (!listPages.Contains(pagesarr[i].ToString()))
+                        if (!listPages.Contains(pagesarr[i]))
                         {
-                            listPages.Add(pagesarr[i].ToString());
+                            listPages.Add(pagesarr[i]);
                         }
                     }
                 }
@@ -233,7 +227,6 @@ namespace WeldaLia
                 sap.SignDate = System.DateTime.Now;
                 Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
                 Bitmap img2 = opacityImg(image, imgSource);
-                System.IO.MemoryStream memimg = new System.IO.MemoryStream();
 
                 if (rotation == 90)
                 {
@@ -248,8 +241,6 @@ namespace WeldaLia
                     img2.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 }
 
-                img2.Save(memimg, ImageFormat.Png);
-                memimg.GetBuffer();
                 PelvivelTextSharp.text.Image img5 = PelvivelTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
 
                 img2.Dispose();
@@ -301,7 +292,7 @@ namespace WeldaLia
 
                 PelvivelTextSharp.text.pdf.PdfSignature dic = new PelvivelTextSharp.text.pdf.PdfSignature(PelvivelTextSharp.text.pdf.PdfName.ADOBE_PPKMS, PelvivelTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
                 dic.Date = new PelvivelTextSharp.text.pdf.PdfDate(sap.SignDate);
-                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -318,11 +309,9 @@ namespace WeldaLia
                 int read = 0;
                 int bufferSize = 1024000;
                 byte[] buff = new byte[bufferSize];
-                int buffCount = 0;
                 while ((read = s.Read(buff, 0, bufferSize)) > 0)
                 {
                     sha1.TransformBlock(buff, 0, read, buff, 0);
-                    buffCount++;
                 }
                 sha1.TransformFinalBlock(buff, 0, 0);
                 GC.Collect();
@@ -391,9 +380,9 @@ namespace WeldaLia
                     pagesarr = mutiPages.Split(',');
                     for (int i = 0; i < pagesarr.Length; i++)
                     {
-                        if (!listPages.Contains(pagesarr[i].ToString()))
+                        if (!listPages.Contains(pagesarr[i]))
                         {
-                            listPages.Add(pagesarr[i].ToString());
+                            listPages.Add(pagesarr[i]);
                         }
                     }
                 }
@@ -406,7 +395,6 @@ namespace WeldaLia
                 sap.SignDate = System.DateTime.Now;
                 Image image = System.Drawing.Image.FromFile(startPath + imgFileName, true);
                 Bitmap img2 = opacityImg(image, textContent,red,green,blue);
-                System.IO.MemoryStream memimg = new System.IO.MemoryStream();
 
                 if (rotation == 90)
                 {
@@ -421,8 +409,6 @@ namespace WeldaLia
                     img2.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 }
 
-                img2.Save(memimg, ImageFormat.Png);
-                memimg.GetBuffer();
                 PelvivelTextSharp.text.Image img5 = PelvivelTextSharp.text.Image.GetInstance(img2, ImageFormat.Png);
 
                 img2.Dispose();
@@ -475,7 +461,7 @@ namespace WeldaLia
 
                 PelvivelTextSharp.text.pdf.PdfSignature dic = new PelvivelTextSharp.text.pdf.PdfSignature(PelvivelTextSharp.text.pdf.PdfName.ADOBE_PPKMS, PelvivelTextSharp.text.pdf.PdfName.ADBE_PKCS7_SHA1);
                 dic.Date = new PelvivelTextSharp.text.pdf.PdfDate(sap.SignDate);
-                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields((X509Certificate)chain[0]).GetField("CN");
+                dic.Name = PelvivelTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -492,11 +478,9 @@ namespace WeldaLia
                 int read = 0;
                 int bufferSize = 10240000;
                 byte[] buff = new byte[bufferSize];
-                int buffCount = 0;
                 while ((read = s.Read(buff, 0, bufferSize)) > 0)
                 {
                         sha1.TransformBlock(buff, 0, read, buff, 0);
-                    buffCount++;
                 }
                 sha1.TransformFinalBlock(buff, 0, 0);
                 shaResult = sha1.Hash;
@@ -574,9 +558,9 @@ namespace WeldaLia
                         arrtmp = mutiPages.Split(',');
                         for (int i = 0; i < arrtmp.Length; i++)
                         {
-                            if (!listPages.Contains(arrtmp[i].ToString()))
+                            if (!listPages.Contains(arrtmp[i]))
                             {
-                                listPages.Add(arrtmp[i].ToString());
+                                listPages.Add(arrtmp[i]);
                             }
                         }
                         break;

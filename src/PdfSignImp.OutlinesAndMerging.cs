@@ -66,7 +66,7 @@ namespace WeldaLia
                 for (int i = 0; i < fields.Count; i++)
                 {
                     PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation info = (PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation)fields[i];
-                    int Xref = ((PdfIndirectReference)info.Ref).Number;
+                    int Xref = info.Ref.Number;
                     string fieldName = info.Name;
                     if (i == flag)
                     {
@@ -212,7 +212,6 @@ namespace WeldaLia
                 }
                 ArrayList bookMarks = SimpleBookmark.GetBookmark(reader) ?? new ArrayList();
 
-                int count = bookMarks.Count;
 
                 AddChildBookMark(bookMarks, title, name, pageNo, pageIndex);
 
@@ -363,7 +362,7 @@ namespace WeldaLia
                 for (int i = 0; i < fields.Count; i++)
                 {
                     PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation info = (PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation)fields[i];
-                    int Xref = ((PdfIndirectReference)info.Ref).Number;
+                    int Xref = info.Ref.Number;
                     string fieldName = info.Name;
                     // Fields whose names mark them as QR code, view or _QF_ fields are skipped and
                     // do not count as signatures.
@@ -458,7 +457,7 @@ namespace WeldaLia
                                     Org.BouncyCastle.Cms.SignerInformation temp = null;
                                     foreach (Org.BouncyCastle.Cms.SignerInformation signer in signers.GetSigners())
                                     {
-                                        temp = (Org.BouncyCastle.Cms.SignerInformation)signer;
+                                        temp = signer;
                                         break;
                                     }
                                     signature = temp.GetSignature();
@@ -520,7 +519,7 @@ namespace WeldaLia
                                         Org.BouncyCastle.Cms.SignerInformation oritemp = null;
                                         foreach (Org.BouncyCastle.Cms.SignerInformation signer in signers.GetSigners())
                                         {
-                                            oritemp = (Org.BouncyCastle.Cms.SignerInformation)signer;
+                                            oritemp = signer;
                                             break;
                                         }
                                         signature = oritemp.GetSignature();
@@ -710,9 +709,8 @@ namespace WeldaLia
                              new PdfString("123456").SetHexWriting(true));
                     sap.Close(dic2);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string exMage = e.Message;
                 }
                 fsPdf = null;
                 GC.Collect();
@@ -747,7 +745,7 @@ namespace WeldaLia
                 for (int i = 0; i < fields.Count; i++)
                 {
                     PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation info = (PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation)fields[i];
-                    int Xref = ((PdfIndirectReference)info.Ref).Number;
+                    int Xref = info.Ref.Number;
                     string fieldName = info.Name;
                     // Only the first field with this object number decides; the result stays -1
                     // when no field has that number.

@@ -47,7 +47,7 @@ namespace WeldaLia
                 // Fields are matched by the object number of their indirect reference, so xrefId
                 // must be the PDF object number of the field, not its index in the field list.
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
-                int n = ((PdfIndirectReference)fi.Ref).Number;
+                int n = fi.Ref.Number;
                 String name = fi.Name;
                 if (n == xrefId)
                 {
@@ -183,7 +183,7 @@ namespace WeldaLia
             for (int k = 0; k < acroFields.Count; ++k)
             {
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
-                int n = ((PdfIndirectReference)fi.Ref).Number;
+                int n = fi.Ref.Number;
                 String name = fi.Name;
                 // "_QF_" fields and fields that are not signatures are skipped.
                 if (name.Contains("_QF_") || !names.Contains(name))
@@ -246,7 +246,7 @@ namespace WeldaLia
             for (int k = 0; k < acroFields.Count; ++k)
             {
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
-                int n = ((PdfIndirectReference)fi.Ref).Number;
+                int n = fi.Ref.Number;
                 string name = fi.Name;
                 if (n == xrefId)
                 {
@@ -923,7 +923,7 @@ namespace WeldaLia
             for (int k = 0; k < acroFields.Count; ++k)
             {
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
-                int n = ((PdfIndirectReference)fi.Ref).Number;
+                int n = fi.Ref.Number;
                 if (n == xrefId)
                 {
                     name2 = fi.Name;
@@ -954,7 +954,7 @@ namespace WeldaLia
                         FileStream fs = new FileStream(tempFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                         byte[] buffer = new byte[8192];
                         int Length = 0;
-                        while ((Length = ss.Read(buffer, 0, 8192)) > 0)
+                        while ((Length = ss.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             fs.Write(buffer, 0, Length);
                         }
@@ -1018,9 +1018,8 @@ namespace WeldaLia
                         resultCode = 0;
                         break;
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string s32 = e.Message;
                         resultCode = -5;
                         break;
                     }
@@ -1071,7 +1070,7 @@ namespace WeldaLia
             for (int k = 0; k < acroFields.Count; ++k)
             {
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
-                int n = ((PdfIndirectReference)fi.Ref).Number;
+                int n = fi.Ref.Number;
                 if (n == xrefId)
                 {
                     name2 = fi.Name;
@@ -1149,7 +1148,7 @@ namespace WeldaLia
                         FileStream fs = new FileStream(tempFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                         byte[] buffer = new byte[8192];
                         int Length = 0;
-                        while ((Length = ss.Read(buffer, 0, 8192)) > 0)
+                        while ((Length = ss.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             fs.Write(buffer, 0, Length);
                         }

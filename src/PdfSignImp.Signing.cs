@@ -11,6 +11,7 @@ using PelvivelTextSharp.text;
 using Org.BouncyCastle.Pkix;
 using System.Collections;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Utilities;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -153,11 +154,9 @@ namespace WeldaLia
                 int read = 0;
                 int BuffSize = 10240000;
                 byte[] buff = new byte[BuffSize];
-                int times = 0;
                 while ((read = s.Read(buff, 0, BuffSize)) > 0)
                 {
                     sha.TransformBlock(buff, 0, read, buff, 0);
-                    times += 1;
                 }
                 sha.TransformFinalBlock(buff, 0, 0);
                 GC.Collect();
@@ -169,11 +168,9 @@ namespace WeldaLia
                 Stream sMerge = sap.MergeRangeStream;
                 read = 0;
                 byte[] buffMerge = new byte[BuffSize];
-                times = 0;
                 while ((read = sMerge.Read(buffMerge, 0, BuffSize)) > 0)
                 {
                     shaMerge.TransformBlock(buffMerge, 0, read, buffMerge, 0);
-                    times += 1;
                 }
                 shaMerge.TransformFinalBlock(buffMerge, 0, 0);
                 GC.Collect();
@@ -338,11 +335,9 @@ namespace WeldaLia
                 int read = 0;
                 int BuffSize = 1024000;
                 byte[] buff = new byte[BuffSize];
-                int times = 0;
                 while ((read = s.Read(buff, 0, BuffSize)) > 0)
                 {
                     sha.TransformBlock(buff, 0, read, buff, 0);
-                    times += 1;
                 }
                 sha.TransformFinalBlock(buff, 0, 0);
                 GC.Collect();
@@ -354,11 +349,9 @@ namespace WeldaLia
                 Stream sMerge = sap.MergeRangeStream;
                 read = 0;
                 byte[] buffMerge = new byte[BuffSize];
-                times = 0;
                 while ((read = sMerge.Read(buffMerge, 0, BuffSize)) > 0)
                 {
                     shaMerge.TransformBlock(buffMerge, 0, read, buffMerge, 0);
-                    times += 1;
                 }
                 shaMerge.TransformFinalBlock(buffMerge, 0, 0);
                 GC.Collect();
@@ -465,12 +458,11 @@ namespace WeldaLia
             {
                 byte[] imprint = PdfEncryption.DigestComputeHash("SHA1", signature);
                 ITSAClient client = new TSAClientBouncyCastle(timestampUrl);
-                String oid = "1.2.840.113549.1.9.16.2.14";
                 Asn1InputStream tempstream = new Asn1InputStream(new MemoryStream(client.GetTimeStampToken(null, imprint)));
                 Asn1EncodableVector unauthAttributes = new Asn1EncodableVector();
 
                 Asn1EncodableVector v = new Asn1EncodableVector();
-                v.Add(new DerObjectIdentifier(oid));
+                v.Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
                 Asn1Sequence seq = (Asn1Sequence)tempstream.ReadObject();
                 v.Add(new DerSet(seq));
 
@@ -610,7 +602,7 @@ namespace WeldaLia
                     //保存签名信息
                     sap.Close(pkcs7Dictionary);
                 }
-                catch (Exception ex) { ex = ex; }
+                catch (Exception) { }
                 fsPdf = null;
             }
             return iResult;
@@ -649,7 +641,6 @@ namespace WeldaLia
                 }
                 store.Close();
                 cmsSigner.IncludeOption = X509IncludeOption.EndCertOnly;
-                firstSign = true;
                 signedCms.ComputeSignature(cmsSigner, false);
 
 
@@ -715,7 +706,7 @@ namespace WeldaLia
 			for (int i = 0; i < basicFields.Count; i++)
 			{
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)basicFields[i];
-                int xref = ((PdfIndirectReference)fi.Ref).Number;
+                int xref = fi.Ref.Number;
                 String name = fi.Name;
 
          		if (xref == xrefId)

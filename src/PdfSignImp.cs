@@ -37,7 +37,6 @@ namespace WeldaLia
 
         SignatureInfo signatureInfoTmp = null;
 
-        bool firstSign = true;
 
         string strSealInfo = null;
 
@@ -222,7 +221,7 @@ namespace WeldaLia
                 for (int i = 0; i < fieldList.Count; i++)
                 {
                     PRAcroForm.FieldInformation fInfo = (PRAcroForm.FieldInformation)fieldList[i];
-                    int reference = ((PdfIndirectReference)fInfo.Ref).Number;
+                    int reference = fInfo.Ref.Number;
                     string filenamestr = fInfo.Name;
 
                     if (reference == xrefId)
@@ -289,9 +288,8 @@ namespace WeldaLia
                     dic.Put(PdfName.CONTENTS, new PdfString("123456").SetHexWriting(true));
                     appearance.Close(dic);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string str = ex.Message;
                 }
                 #endregion
 
@@ -398,9 +396,8 @@ namespace WeldaLia
                     dic.Put(PdfName.CONTENTS, new PdfString("123456").SetHexWriting(true));
                     appearance.Close(dic);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string str = ex.Message;
                 }
                 #endregion
 
@@ -483,9 +480,6 @@ namespace WeldaLia
                 image.Dispose();
 
                 bmp.MakeTransparent(System.Drawing.Color.White);
-                MemoryStream m = new MemoryStream();
-                bmp.Save(m, ImageFormat.Png);
-                byte[] imageBytes = m.ToArray();
                 Image img = Image.GetInstance(bmp, ImageFormat.Png);
                 bmp.Dispose();
 
@@ -499,7 +493,6 @@ namespace WeldaLia
 
                 PdfWriter writer = stp.Writer;
                 PdfIndirectReference sigRef = writer.PdfIndirectReference;
-                int pageCount = stp.Reader.NumberOfPages;
                 for (int i = 1; i < arr.Length; i++)
                 {
                     tmpArr = arr[i].Split(',');
@@ -540,12 +533,10 @@ namespace WeldaLia
                 int pbytes = 0;
                 int tbytes = 10240000;
                 byte[] pMeg = new byte[tbytes];
-                int block = 0;
                 // 分块更新hash
                 while ((pbytes = data.Read(pMeg, 0, tbytes)) > 0)
                 {
                     sha.TransformBlock(pMeg, 0, pbytes, pMeg, 0);
-                    block++;
                 }
                 sha.TransformFinalBlock(pMeg, 0, 0);
 
