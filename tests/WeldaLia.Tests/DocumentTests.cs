@@ -13,7 +13,7 @@ using Xunit;
 
 namespace WeldaLia.Tests
 {
-    /// <summary>Jobs 16 to 22: QR codes, bookmarks, conversions, joining, watermarks, text images, the pad.</summary>
+    /// <summary>QR codes, bookmarks, conversions, joining, watermarks, text images, the pad.</summary>
     [Collection("pdf")]
     public class DocumentTests
     {

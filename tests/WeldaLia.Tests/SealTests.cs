@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WeldaLia.Tests
 {
-    /// <summary>Jobs 1 to 6, 10 and 11: the stampers, then SignPdf.</summary>
+    /// <summary>The stampers, then SignPdf.</summary>
     [Collection("pdf")]
     public class SealTests
     {

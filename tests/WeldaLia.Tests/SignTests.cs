@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WeldaLia.Tests
 {
-    /// <summary>Jobs 7 to 9: an outside signer, silent signing with a PFX, merging signatures.</summary>
+    /// <summary>An outside signer, silent signing with a PFX, merging signatures.</summary>
     [Collection("pdf")]
     public class SignTests
     {

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace WeldaLia.Tests
 {
-    /// <summary>Jobs 12 to 15: verify, read, count and delete signatures.</summary>
+    /// <summary>Verify, read, count and delete signatures.</summary>
     [Collection("pdf")]
     public class VerifyTests
     {
