@@ -456,15 +456,15 @@ namespace WeldaLia
 
                 if (textContent != "")
                 {
-                    int[] ii = { 90, 80, 70, 60, 50, 48, 46, 44, 42, 40, 38, 36, 34, 32, 30, 28, 26, 24, 22, 20, 18, 16, 14, 12, 10, 8, 6, 4 };
+                    int[] sizes = { 90, 80, 70, 60, 50, 48, 46, 44, 42, 40, 38, 36, 34, 32, 30, 28, 26, 24, 22, 20, 18, 16, 14, 12, 10, 8, 6, 4 };
                     System.Drawing.Font font = null;
                     SizeF size = new SizeF();
 
-                    for (int i = 0; i < ii.Length; i++)
+                    for (int i = 0; i < sizes.Length; i++)
                     {
                         if (font != null)
                             font.Dispose();
-                        font = new System.Drawing.Font("Arial Black", ii[i], FontStyle.Bold);
+                        font = new System.Drawing.Font("Arial Black", sizes[i], FontStyle.Bold);
                         size = g.MeasureString(textContent, font);
                         if ((ushort)size.Width < (ushort)image.Width)
                         {
