@@ -67,7 +67,6 @@ namespace WeldaLia
                 {
                     PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation info = (PelvivelTextSharp.text.pdf.PRAcroForm.FieldInformation)fields[i];
                     int Xref = info.Ref.Number;
-                    string fieldName = info.Name;
                     if (i == flag)
                     {
                         reader.Close();

@@ -183,7 +183,6 @@ namespace WeldaLia
             for (int k = 0; k < acroFields.Count; ++k)
             {
                 PRAcroForm.FieldInformation fi = (PRAcroForm.FieldInformation)acroFields[k];
-                int n = fi.Ref.Number;
                 String name = fi.Name;
                 // "_QF_" fields and fields that are not signatures are skipped.
                 if (name.Contains("_QF_") || !names.Contains(name))
@@ -286,7 +285,6 @@ namespace WeldaLia
                         //签名时间
                         DateTime signTime = pkcs7.SignDate;
                         //签名证书
-                        X509Certificate[] sigCertificates = pkcs7.Certificates;
                         X509Certificate cert = pkcs7.SigningCertificate;
 
                         //签名者证书：
